@@ -31,3 +31,14 @@ public enum TerrainType
     Nomarl,
     None
 }
+public enum SceneType
+{
+    MAIN
+}
+public enum PlayerId
+{
+    ATK1,
+    TANK1,
+    ATK2,
+    TANK2
+}

@@ -76,6 +76,27 @@ public class NetworkMgr : NetworkBehaviour
         OnGameStateTrigger?.Invoke(clientId, gameState);
     }
 
+    /// <summary>
+    /// 改变游戏状态
+    /// </summary>
+    /// <param name="clientId"></param>
+    /// <param name="gameState"></param>
+    [Rpc(SendTo.Server)]
+    public void OnGameState_ServerRPC(int clientId, GameState gameState)
+    {
+        if (NetworkManager == null || !NetworkManager.IsListening)
+            return;
+        OnGameState_HostAndClientRPC(clientId, gameState);
+    }
+
+    [Rpc(SendTo.ClientsAndHost)]
+    void OnGameState_HostAndClientRPC(int clientId, GameState gameState)
+    {
+        if (NetworkManager == null || !NetworkManager.IsListening)
+            return;
+        OnGameState(clientId, gameState);
+    }
+
     [Rpc(SendTo.Server)]
     public void OnSceneEvent_ServerRPC(int clientId, int state)
     {
