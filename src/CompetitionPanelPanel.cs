@@ -369,9 +369,8 @@ public class CompetitionPanelPanel : BasePanel
                     tf = this.transform.GetChild(0);
                 }
 
-                // Damage above remaining hp kills. Damage exactly equal to hp does not take this
-                // branch, so the player stays alive at 0 hp.
-                if (damage > facade.Room.players[i].hp)
+                // Damage that takes the remaining hp kills.
+                if (damage >= facade.Room.players[i].hp)
                 {
                     for (int j = 0; j < facade.Room.players[i].hp; j++)
                     {

@@ -363,9 +363,7 @@ public class PlayerChoose : NetworkBehaviour
                 Collider[] hitColliders = Physics.OverlapBox(pos, new Vector3(0.5f, 0.5f, 0.5f));
                 for (int i = 0; i < hitColliders.Length; i++)
                 {
-                    // The name check stops the shooter from damaging itself when it stands inside
-                    // the box.
-                    if (hitColliders[i].gameObject.CompareTag("Player") && !hitColliders[i].name.Equals(gameObject.name))
+                    if (hitColliders[i].gameObject.CompareTag("Player"))
                     {
                         var hitClientId = (int)hitColliders[i].gameObject.GetComponent<NetworkObject>().OwnerClientId;
                         bool flag = false;

@@ -47,6 +47,7 @@ public class RoomPanelPanel : BasePanel
         _inputField.text = null;
         // 创建UDP客户端
         udpClient = new UdpClient(BroadcastPort);
+        isListening = false;
         iPEndPoint = new IPEndPoint(IPAddress.Any, BroadcastPort);
         // 接收匹配列表
         Refresh();
@@ -214,7 +215,7 @@ public class RoomPanelPanel : BasePanel
 
     public void Refresh()
     {
-        IPEndPoint iPEndPoint = new IPEndPoint(IPAddress.Broadcast, ServerPort);
+        IPEndPoint iPEndPoint = new IPEndPoint(IPAddress.Parse(PlayerPrefs.GetString("BroadcastAddress", "255.255.255.255")), ServerPort);
         byte[] sendBytes = Encoding.ASCII.GetBytes("Refresh");
         udpClient.Send(sendBytes, sendBytes.Length, iPEndPoint);
 

@@ -78,6 +78,7 @@ public class ScoreManager : IManager
 
     public void OnInit()
     {
+        GetInfo();
     }
 
     public void Update()

@@ -15,10 +15,10 @@ public class Test1 : BasePanel
 
     UnityTransport _unityTransport;
     /// <summary>
-    /// Discovery packets go to the limited broadcast address on the same port the listener binds
-    /// and the transport uses.
+    /// Discovery packets go to the broadcast address (PlayerPrefs "BroadcastAddress", by default the
+    /// limited broadcast address) on the same port the listener binds and the transport uses.
     /// </summary>
-    IPEndPoint _broadcastPoint = new IPEndPoint(IPAddress.Broadcast, 7777);
+    IPEndPoint _broadcastPoint = new IPEndPoint(IPAddress.Parse(PlayerPrefs.GetString("BroadcastAddress", "255.255.255.255")), 7777);
     /// <summary>
     /// A received datagram counts as a host announcement only when its bytes match this payload
     /// exactly.
