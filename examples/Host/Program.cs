@@ -44,9 +44,11 @@ public class Commands
             case "wait": Frames((int)Math.Round(Number(arg) * 60)); break;
             case "click": Click(arg); break;
             case "type":
-                string[] pathText = arg.Split(' ', 2);
-                InputField field = Find(pathText[0])?.GetComponent<InputField>();
-                if (field != null) field.text = pathText.Length > 1 ? pathText[1] : "";
+                // A path may hold spaces: the longest prefix that names an object is the path.
+                int cut = arg.Length;
+                while (cut > 0 && GameObject.Find(arg.Substring(0, cut)) == null) cut = arg.LastIndexOf(' ', cut - 1);
+                InputField field = Find(cut > 0 ? arg.Substring(0, cut) : arg)?.GetComponent<InputField>();
+                if (field != null) field.text = cut < arg.Length ? arg.Substring(cut + 1) : "";
                 break;
             case "key": Input.SetKey(Enum.Parse<KeyCode>(arg), true); Frames(1); break;
             case "up": Input.SetKey(Enum.Parse<KeyCode>(arg), false); Frames(1); break;
