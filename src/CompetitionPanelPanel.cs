@@ -281,7 +281,7 @@ public class CompetitionPanelPanel : BasePanel
                                 {
                                     // Every client that sees the bar fill sends End, so the end
                                     // screen may be requested more than once.
-                                    networkMgr.OnGameState_ServerRPC((int)this.networkManager.LocalClientId, GameState.End);
+                                    networkMgr.OnGameState_ServerRPC(clientId, GameState.End);
                                 }
                                 Debug.Log("Pink");
                             }
@@ -290,7 +290,7 @@ public class CompetitionPanelPanel : BasePanel
                                 PointsBar_Orange.fillAmount += 0.125f;
                                 if (PointsBar_Orange.fillAmount >= 1)
                                 {
-                                    networkMgr.OnGameState_ServerRPC((int)this.networkManager.LocalClientId, GameState.End);
+                                    networkMgr.OnGameState_ServerRPC(clientId, GameState.End);
                                 }
                                 Debug.Log("orange");
                             }

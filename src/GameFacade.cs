@@ -159,12 +159,14 @@ public class GameFacade : MonoBehaviour
                 //生成游戏物体
                 if(NetworkManager.Singleton.IsServer)
                 {
-                    for (int i = 0; i < roomList.players.Count; i++)
+                    // A copy: the first spawn opens the Competition panel, which sorts roomList.players.
+                    List<PlayerInfo> players = new List<PlayerInfo>(roomList.players);
+                    for (int i = 0; i < players.Count; i++)
                     {
                         //根据角色选择生成不同角色
                         string item = null;
                         // The playerId chooses the prefab name loaded from Resources/Characters.
-                        switch (roomList.players[i].playerId)
+                        switch (players[i].playerId)
                         {
                             case (int)PlayerId.ATK1: item = "小飞机"; break;
                             case (int)PlayerId.TANK1: item = "ikun"; break;
@@ -173,7 +175,7 @@ public class GameFacade : MonoBehaviour
                         }
                         GameObject characterObj =
                             Instantiate(Resources.Load<GameObject>("Characters/" + item));
-                        switch (roomList.players[i].playerId)
+                        switch (players[i].playerId)
                         {
                             // Each role has a fixed start tile at height 0.51.
                             case (int)PlayerId.ATK1: characterObj.transform.position = new Vector3(1f, 0.51f, -6f);item = "小飞机"; break;

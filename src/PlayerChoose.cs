@@ -478,12 +478,12 @@ public class PlayerChoose : NetworkBehaviour
             if (Mathf.Abs((path[i] - path[i - 1]).z) == 1)
             {
                 float angleY = (path[i] - path[i - 1]).z == 1 ? 0 : 180;
-                transform.eulerAngles = new Vector3(transform.eulerAngles.x, angleY, transform.eulerAngles.z);
+                sequence.AppendCallback(() => transform.eulerAngles = new Vector3(transform.eulerAngles.x, angleY, transform.eulerAngles.z));
             }
             if (Mathf.Abs((path[i] - path[i - 1]).x) == 1)
             {
                 float angleY = (path[i] - path[i - 1]).x == 1 ? 90 : -90;
-                transform.eulerAngles = new Vector3(transform.eulerAngles.x, angleY, transform.eulerAngles.z);
+                sequence.AppendCallback(() => transform.eulerAngles = new Vector3(transform.eulerAngles.x, angleY, transform.eulerAngles.z));
             }
 
             #region 动画完整性测试=》每走三步，进行一次动作播放

@@ -78,7 +78,7 @@ namespace DG.Tweening
         }
 
         internal override float Duration => duration;
-        internal override bool TargetGone => target == null; // Unity's ==: a destroyed object is null
+        internal override bool TargetGone => !(target is null) && target == null; // Unity's ==: a destroyed object is null
         internal override void Startup() => startup();
         internal override void Apply(float time) => set(Evaluate(ease, duration > 0 ? time / duration : 1f));
     }
@@ -96,6 +96,7 @@ namespace DG.Tweening
         }
 
         public Sequence Append(Tween t) => Insert(Duration, t);
+        public Sequence AppendCallback(TweenCallback callback) => Append(new Tweener(null, 0, () => { }, p => { }).OnComplete(callback));
 
         public Sequence Insert(float atPosition, Tween t)
         {

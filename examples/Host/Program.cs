@@ -132,6 +132,7 @@ public class Commands
                 case Slider s: line += " slider=" + s.value.ToString(CultureInfo.InvariantCulture); break;
                 case Toggle t: line += " toggle=" + (t.isOn ? "on" : "off"); break;
                 case InputField f: line += $" input=\"{f.text}\""; break;
+                case Camera cam: line += " size=" + cam.orthographicSize.ToString("0.##", CultureInfo.InvariantCulture); break;
                 case SpriteRenderer r when r.enabled: line += " sprite=" + r.color; break;
                 case AudioSource a when a.isPlaying: line += " playing=" + (a.clip == null ? "none" : a.clip.name); break;
             }
