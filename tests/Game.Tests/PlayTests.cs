@@ -1,0 +1,195 @@
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+public class PlayTests : MatchTest
+{
+    static readonly Color Blue = new Color(0.2215379f, 0.529485f, 0.9245283f), Grey = new Color(0.7529f, 0.7529f, 0.7529f);
+
+    static SpriteRenderer Tile(float x, float z, string tag = "RoadScope") => Children(Find("RoadScope").transform)
+        .Single(t => t.CompareTag(tag) && t.position.x == x && t.position.z == z).GetComponent<SpriteRenderer>();
+
+    static Text Text(string path) => Find<Text>($"{Panel}/{path}");
+    static Image Image(string path) => Find<Image>($"{Panel}/{path}");
+
+    /// <summary>Clicks a tile with Q (move) or W (attack) held, and lets the move or attack play.</summary>
+    void Click(string key, float x, float z, int frames = 70)
+    {
+        Run("key " + key, $"mouse {x} {z}", "press 0", "up " + key);
+        Frames(frames);
+    }
+
+    [Fact]
+    public void HoldingQOrWShowsTheRangeAndTheMouseWhitensABlueTile()
+    {
+        StartMatch();
+        Run("key Q");
+        Assert.Equal((true, Blue), (Tile(3, -6).enabled, Tile(3, -6).color)); // 2 steps: within the move count
+        Assert.Equal((true, Grey), (Tile(4, -6).enabled, Tile(4, -6).color)); // 3 steps: beyond it
+        Assert.False(Tile(1, -5).enabled); // the hole
+        Run("mouse 3 -6");
+        Assert.Equal(Color.white, Tile(3, -6).color);
+        Run("mouse 4 -6");
+        Assert.Equal((Blue, Grey), (Tile(3, -6).color, Tile(4, -6).color));
+        Run("up Q");
+        Assert.DoesNotContain(Children(Find("RoadScope").transform), t => t.GetComponent<SpriteRenderer>().enabled);
+
+        Run("key W", "mouse 1 -8");
+        Assert.True(Tile(3, -6, "AttackScope").enabled);
+        Assert.Equal(Color.white, Tile(1, -8, "AttackScope").color);
+        Run("up W");
+        Assert.DoesNotContain(Children(Find("RoadScope").transform), t => t.GetComponent<SpriteRenderer>().enabled);
+    }
+
+    [Fact]
+    public void ClickingABlueMoveTileWalksTheAStarPath()
+    {
+        StartMatch();
+        Transform piece = Piece(0);
+        Click("Q", 4, -6, 5); // grey: nothing
+        Assert.Equal(new Vector3(1, 0.51f, -6), piece.position);
+
+        Click("Q", 2, -5); // Commit, 2 steps round the hole
+        Assert.Equal("0", Text("MyInfos/Q/Count").text);
+        Assert.True(piece.position == new Vector3(2, 0.51f, -5));
+        Assert.True(Find("RoadScope").transform.position == piece.position);
+        Assert.True(Tile(1, -5).GetComponent<ScopeEffect>().IsObstacle);
+        Assert.Equal(1.51, Tile(0, -5).transform.position.y, 3);
+        Assert.Equal(1, Image("MyInfos/R/Timer").fillAmount);
+        Frames(121);
+        Assert.Equal("1", Text("MyInfos/Q/Count").text);
+        Frames(120);
+        Assert.Equal("2", Text("MyInfos/Q/Count").text);
+
+        Click("Q", 3, -5); // a plain tile darkens the backpack
+        Assert.Equal(0, Image("MyInfos/R/Timer").fillAmount);
+    }
+
+    [Fact]
+    public void APieceWalksItsPathTileByTileFacingEachStep()
+    {
+        StartMatch();
+        Transform piece = Piece(0);
+        Click("Q", 2, -5, 20); // east, then north round the hole
+        Assert.Equal(-6, piece.position.z);
+        Assert.InRange(piece.position.x, 1.5f, 1.9f);
+        Assert.Equal(90, piece.eulerAngles.y, 1);
+        Frames(15);
+        Assert.Equal(2, piece.position.x);
+        Assert.InRange(piece.position.z, -5.8f, -5.5f);
+        Assert.Equal(0, piece.eulerAngles.y, 1);
+    }
+
+    [Theory, InlineData(0, "1", 2), InlineData(1, "0", 3)]
+    public void ClickingAnAttackTileShootsTheEnemyOnIt(int hostSeat, string left, int cooldown)
+    {
+        StartMatch(2, hostSeat); // the enemy is a 小飞机, named like the host's own 小飞机
+        Transform me = Piece(0), bullet = me.Find("Bullet");
+        Vector3 target = me.position + Vector3.back;
+        Piece(1).position = target;
+        Click("W", target.x, target.z, 10);
+        Assert.Equal(left, Text("MyInfos/W/Count").text);
+        Assert.True(bullet.gameObject.activeSelf);
+        if (hostSeat == 0) Assert.True(bullet.position.y > 1.5f); // 小飞机: an arc
+        else Assert.InRange(bullet.position.y, 0.5f, 0.87f); // ikun: straight
+        Frames(50);
+        Assert.False(bullet.gameObject.activeSelf);
+        Assert.Equal(new[] { Color.red, Color.red, Color.gray }, Hearts("other/p3"));
+        Frames(cooldown * 60);
+        Assert.Equal(hostSeat == 0 ? "2" : "1", Text("MyInfos/W/Count").text);
+    }
+
+    [Fact]
+    public void AHitOnTheLastHeartKillsAndTheDeadPieceIsBornAgain()
+    {
+        StartMatch(2);
+        Transform enemy = Piece(1);
+        enemy.position = new Vector3(1, 0.51f, -7);
+        Click("W", 1, -7, 40);
+        Click("W", 1, -7, 40);
+        Click("W", 1, -7, 40); // no attack left: nothing
+        Assert.Equal(new[] { Color.red, Color.gray, Color.gray }, Hearts("other/p3"));
+        Click("W", 1, -7, 70); // a charge is back: the last heart
+        Assert.Equal(new[] { Color.gray, Color.gray, Color.gray }, Hearts("other/p3"));
+        Assert.Equal(new Vector3(6, 0.51f, -1), enemy.position);
+        Assert.False(enemy.GetChild(0).gameObject.activeSelf);
+        Assert.False(enemy.GetComponent<BoxCollider>().enabled);
+        Assert.Equal(0.25f, Image("Compete/Pink/color").fillAmount);
+
+        NetworkMgr.Instance.OnGameState_ServerRPC(1, GameState.Born); // sent by the enemy's own game after a second
+        Frames(31);
+        Assert.True(enemy.GetChild(0).gameObject.activeSelf);
+        Assert.Equal(new[] { Color.red, Color.red, Color.red }, Hearts("other/p3"));
+    }
+
+    [Fact]
+    public void TheHostKilledByTheEnemyIsBornAfterOneSecond()
+    {
+        StartMatch(2);
+        for (int i = 0; i < 3; i++) NetworkMgr.Instance.OnHitPlayer_ServerRPC(1, 0, 1);
+        Frames(50);
+        Assert.Equal(new[] { Color.gray, Color.gray, Color.gray }, Hearts("MyInfos"));
+        Assert.False(Piece(0).GetChild(0).gameObject.activeSelf);
+        Assert.Equal(0.25f, Image("Compete/Orange/color").fillAmount);
+        Frames(15);
+        Assert.True(Piece(0).GetChild(0).gameObject.activeSelf);
+        Frames(31);
+        Assert.Equal(new[] { Color.red, Color.red, Color.red }, Hearts("MyInfos"));
+    }
+
+    [Fact]
+    public void AShotSparesAPieceOfTheShootersTeam()
+    {
+        StartMatch(1);
+        Piece(1).position = new Vector3(1, 0.51f, -7);
+        Click("W", 1, -7, 60);
+        Assert.Equal(new[] { Color.red, Color.red, Color.red, Color.red }, Hearts("other/p2"));
+        Assert.DoesNotContain("Hit player", Log);
+    }
+
+    [Fact]
+    public void CommitScoresOnceForEachCollect()
+    {
+        StartMatch();
+        Text bag = Text("MyInfos/R/Btn");
+        Click("Q", 2, -6); // Collectibles-pink
+        Run("key R", "up R");
+        Assert.Equal(Color.yellow, bag.color);
+        Click("Q", 2, -5); // Commit
+        Run("key R", "up R");
+        Assert.Equal((Color.black, 0.125f), (bag.color, Image("Compete/Pink/color").fillAmount));
+        Run("key R", "up R");
+        Assert.Equal((Color.black, 0.125f), (bag.color, Image("Compete/Pink/color").fillAmount));
+    }
+
+    [Theory, InlineData(1, "粉方胜利！"), InlineData(2, "橙方胜利！")]
+    public void AFullBarEndsTheMatchWithItsTeamsWin(int seat, string shown)
+    {
+        StartMatch(seat);
+        for (int i = 0; i < 8; i++) NetworkMgr.Instance.OnGameState_ServerRPC(1, GameState.AddScore); // the other player's commits
+        Assert.True(Facade.IsOpen(UIPanelType.End));
+        Assert.Equal(shown, Find<Text>(Canvas + "/End(Clone)/Text").text);
+        Assert.Equal(0, Time.timeScale);
+    }
+
+    [Fact]
+    public void ScrollZoomsWithinOneToFifteenAndRightDragPans()
+    {
+        StartMatch();
+        Camera camera = Camera.main;
+        for (int i = 0; i < 6; i++) { Run("scroll 5"); Frames(15); }
+        Assert.InRange(camera.orthographicSize, 1, 1.1f);
+        for (int i = 0; i < 6; i++) { Run("scroll -5"); Frames(15); }
+        Assert.InRange(camera.orthographicSize, 14.9f, 15);
+
+        Transform arm = camera.transform.parent;
+        Vector3 start = arm.position;
+        Run("drag 1 0");
+        Frames(15);
+        Assert.True(arm.position.x < start.x - 0.1f && arm.position.z == start.z);
+        Run("drag 0 1");
+        Frames(15);
+        Assert.True(arm.position.z < start.z - 0.1f);
+    }
+}
