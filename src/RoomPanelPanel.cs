@@ -131,18 +131,18 @@ public class RoomPanelPanel : BasePanel
     // 创建房间
     public void CreateRoom()
     {
+        string roomName = _inputField.text;
+        if (string.IsNullOrEmpty(roomName))
+        {
+            return;
+        }
+
         if (udpClient != null)
         {
             udpClient.Close();
             udpClient = null;
         }
         isListening = false;
-
-        string roomName = _inputField.text;
-        if (string.IsNullOrEmpty(roomName))
-        {
-            return;
-        }
 
         PlayerPrefs.SetString("RoomName", roomName);
         PlayerPrefs.Save();
