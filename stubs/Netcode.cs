@@ -35,11 +35,6 @@ namespace Unity.Netcode
     {
         public static NetworkManager Singleton { get; private set; }
 
-        static NetworkManager()
-        {
-            UnityEngine.Engine.Resetting += () => Singleton = null;
-        }
-
         // StartClient may come from a socket thread (Test1): every state change holds this lock.
         readonly object gate = new object();
         bool connectPending;
@@ -209,22 +204,8 @@ namespace Unity.Netcode
                 return obj != null && obj.IsOwner;
             }
         }
-        public bool IsServer
-        {
-            get
-            {
-                NetworkManager nm = NetworkManager.Singleton;
-                return nm != null && nm.IsServer;
-            }
-        }
-        public bool IsClient
-        {
-            get
-            {
-                NetworkManager nm = NetworkManager.Singleton;
-                return nm != null && nm.IsClient;
-            }
-        }
+        public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
+        public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
 
         public virtual void OnNetworkSpawn() { }
         public virtual void OnDestroy() { }

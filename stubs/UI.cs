@@ -3,7 +3,6 @@
 // the host prints, and the events call their listeners. Persistent listeners (the ones a prefab
 // names, like the Inspector's) are found by name when the event is invoked.
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Reflection;
@@ -20,7 +19,6 @@ namespace UnityEngine.Events
     /// </summary>
     public abstract class UnityEventBase
     {
-        static readonly ConcurrentDictionary<string, Type> types = new ConcurrentDictionary<string, Type>();
         readonly List<(Component owner, string call)> persistent = new List<(Component, string)>();
 
         internal void AddPersistentListener(Component owner, string call)
@@ -32,15 +30,7 @@ namespace UnityEngine.Events
         protected void InvokePersistent(bool hasValue, object value)
         {
             foreach (var (owner, call) in persistent.ToArray())
-                Safely(() => CallPersistent(owner, call, hasValue, value));
-        }
-
-        /// <summary>A listener that throws is logged; the next one still runs.</summary>
-        protected static void Safely(Action listener)
-        {
-            try { listener(); }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
-            catch (Exception e) { Debug.LogException(e); }
+                Engine.Safely(() => CallPersistent(owner, call, hasValue, value));
         }
 
         static void CallPersistent(Component owner, string call, bool hasValue, object value)
@@ -57,8 +47,7 @@ namespace UnityEngine.Events
             int dot = head.LastIndexOf('.');
             string typeName = head.Substring(0, dot), methodName = head.Substring(dot + 1);
 
-            Type type = FindType(typeName)
-                ?? throw new InvalidOperationException("Persistent listener " + call + ": no component type " + typeName);
+            Type type = Prefab.TypeNamed(typeName);
             Component target = null;
             for (Transform t = owner.transform; t != null && target == null; t = t.parent)
                 target = t.GetComponent(type);
@@ -78,21 +67,6 @@ namespace UnityEngine.Events
                 else args = new[] { p.IsValueType ? Activator.CreateInstance(p) : null };
             }
             method.Invoke(target, args);
-        }
-
-        static Type FindType(string name)
-        {
-            if (types.TryGetValue(name, out Type cached)) return cached;
-            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
-            {
-                Type[] all;
-                try { all = assembly.GetTypes(); }
-                catch (ReflectionTypeLoadException e) { all = e.Types; }
-                foreach (Type t in all)
-                    if (t != null && (t.Name == name || t.FullName == name) && typeof(Component).IsAssignableFrom(t))
-                        return types[name] = t;
-            }
-            return null;
         }
 
         // By name and parameter count, public or not, on the type or its bases.
@@ -125,7 +99,7 @@ namespace UnityEngine.Events
         public void Invoke()
         {
             InvokePersistent(false, null);
-            foreach (UnityAction call in calls.ToArray()) Safely(() => call());
+            foreach (UnityAction call in calls.ToArray()) Engine.Safely(() => call());
         }
     }
 
@@ -139,7 +113,7 @@ namespace UnityEngine.Events
         public void Invoke(T0 arg0)
         {
             InvokePersistent(true, arg0);
-            foreach (UnityAction<T0> call in calls.ToArray()) Safely(() => call(arg0));
+            foreach (UnityAction<T0> call in calls.ToArray()) Engine.Safely(() => call(arg0));
         }
     }
 }

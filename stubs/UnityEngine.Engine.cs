@@ -91,6 +91,7 @@ namespace UnityEngine
             foreach (Action a in action.GetInvocationList())
             {
                 try { a(); }
+                catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
                 catch (Exception e) { Debug.LogException(e); }
             }
         }

@@ -46,7 +46,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
         {
             T copy = Clone(original, parent);
-            Transform t = copy is GameObject g ? g.transform : ((Component)(Object)copy).transform;
+            Transform t = ((GameObject)(Object)copy).transform;
             t.position = position;
             t.rotation = rotation;
             return copy;

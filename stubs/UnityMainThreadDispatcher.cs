@@ -11,11 +11,6 @@ namespace PimDeWitte.UnityMainThreadDispatcher
     {
         static UnityMainThreadDispatcher instance;
 
-        static UnityMainThreadDispatcher()
-        {
-            UnityEngine.Engine.Resetting += () => instance = null;
-        }
-
         readonly Queue<Action> queue = new Queue<Action>();
 
         /// <summary>The dispatcher in the scene; throws when there is none.</summary>
@@ -52,11 +47,7 @@ namespace PimDeWitte.UnityMainThreadDispatcher
                 actions = queue.ToArray();
                 queue.Clear();
             }
-            foreach (Action action in actions)
-            {
-                try { action(); }
-                catch (Exception e) { Debug.LogException(e); }
-            }
+            foreach (Action action in actions) Engine.Safely(action);
         }
     }
 }
