@@ -1,6 +1,6 @@
 // Stand-in for Resources.Load, the assets it returns (TextAsset, AudioClip, AnimationClip, Sprite, prefab
 // GameObjects) and JsonUtility. Not Unity: assets are plain files under Resources/ beside the program;
-// prefabs are JSON files (see DESIGN.md) and JsonUtility works through Newtonsoft.Json.
+// prefabs are JSON files (format at Prefab below) and JsonUtility works through Newtonsoft.Json.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -69,7 +69,15 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>Builds a GameObject tree from a prefab file (DESIGN.md, "Prefab files").</summary>
+    /// <summary>
+    /// Builds a GameObject tree from a prefab file: one JSON object per GameObject with "name", and
+    /// optionally "tag", "layer" (by name), "active", "position", "rotation" (euler), "scale" ([x,y,z]),
+    /// "children" (the same objects) and "components": [{ "type": "Text", "text": "..." }, ...].
+    /// A component's other keys set its fields by name; a Transform, GameObject or component field
+    /// takes a path inside the prefab; a UnityEvent field ("onClick", "onValueChanged") takes
+    /// "Type.Method" or "Type.Method(arg)" on the nearest component of that type at or above the
+    /// object. A "RectTransform" entry makes the object's transform a RectTransform.
+    /// </summary>
     internal static class Prefab
     {
         static readonly Dictionary<string, Type> types = new Dictionary<string, Type>();
@@ -204,6 +212,7 @@ namespace UnityEngine
             {
                 JsonProperty p = base.CreateProperty(member, memberSerialization);
                 p.Readable = p.Writable = true;
+                p.ValueProvider = new NoNull(p.ValueProvider, p.PropertyType);
                 return p;
             }
 
@@ -216,6 +225,28 @@ namespace UnityEngine
                     contract.OnDeserializedCallbacks.Add((o, _) => ((ISerializationCallbackReceiver)o).OnAfterDeserialize());
                 }
                 return contract;
+            }
+        }
+
+        // Unity has no null for a string, a list or a serializable class: "", [] and default fields,
+        // both written and read.
+        class NoNull : IValueProvider
+        {
+            readonly IValueProvider inner;
+            readonly Type type;
+
+            public NoNull(IValueProvider inner, Type type) { this.inner = inner; this.type = type; }
+
+            public object GetValue(object target) => inner.GetValue(target) ?? Empty();
+            public void SetValue(object target, object value) => inner.SetValue(target, value ?? Empty());
+
+            object Empty()
+            {
+                if (type == typeof(string)) return "";
+                if (type.IsArray) return Array.CreateInstance(type.GetElementType(), 0);
+                bool serializable = type.IsClass && type.IsDefined(typeof(SerializableAttribute), false)
+                    && !typeof(Object).IsAssignableFrom(type) && type.GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) != null;
+                return serializable ? Activator.CreateInstance(type, true) : null;
             }
         }
     }

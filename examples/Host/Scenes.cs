@@ -7,8 +7,6 @@ using UnityEngine.SceneManagement;
 
 public static class Scenes
 {
-    public static readonly Vector3[] StartTiles = { new Vector3(1, 0, -6), new Vector3(0, 0, -6), new Vector3(6, 0, -1), new Vector3(6, 0, 0) };
-
     public static void Register()
     {
         SceneManager.AddScene("Menu", BuildMenu);

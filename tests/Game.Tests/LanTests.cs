@@ -139,5 +139,6 @@ public class LanTests : GameTest
         Assert.All(score.FirstScene, s => Assert.Equal(10, s.maxScore));
         ScoreJson written = JsonUtility.FromJson<ScoreJson>(File.ReadAllText(file));
         Assert.Equal(new[] { "评估", "止血" }, written.FirstScene.Select(s => s.name));
+        Assert.Empty(written.ZhiXue); // [] as Unity writes it, not null
     }
 }
