@@ -133,7 +133,8 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public float fillAmount = 1;
+        float fill = 1;
+        public float fillAmount { get => fill; set => fill = Mathf.Clamp01(value); } // as Unity: 0 to 1
         public Sprite sprite;
     }
 
