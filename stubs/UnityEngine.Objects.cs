@@ -55,7 +55,11 @@ namespace UnityEngine
         static T Clone<T>(T original, Transform parent) where T : Object
         {
             if (original is GameObject go && go.prefab != null)
-                return Prefab.Build(go.prefab, parent) as T;
+            {
+                GameObject copy = Prefab.Build(go.prefab, parent);
+                copy.resourcePath = go.resourcePath;
+                return copy as T;
+            }
             throw new NotSupportedException("The stand-in engine instantiates prefabs only: " + original);
         }
 
@@ -92,6 +96,7 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal Transform transformComponent;
         internal Newtonsoft.Json.Linq.JObject prefab;
+        internal string resourcePath; // the Resources path of its prefab
         internal bool keptOnLoad;
         bool active = true;
 

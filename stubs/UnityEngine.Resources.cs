@@ -45,20 +45,20 @@ namespace UnityEngine
                 Object asset;
                 lock (cache)
                     if (!cache.TryGetValue(file, out asset))
-                        cache[file] = asset = Read(file, ext, Path.GetFileName(path));
+                        cache[file] = asset = Read(file, ext, path);
                 if (type.IsInstanceOfType(asset)) return asset;
             }
             return null;
         }
 
-        static Object Read(string file, string ext, string name)
+        static Object Read(string file, string ext, string path)
         {
-            string text = File.ReadAllText(file);
+            string text = File.ReadAllText(file), name = Path.GetFileName(path);
             switch (ext)
             {
                 case ".prefab":
                     var spec = JObject.Parse(text);
-                    return new GameObject((string)spec["name"], spec);
+                    return new GameObject((string)spec["name"], spec) { resourcePath = path };
                 case ".anim":
                     float.TryParse(text.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out float length);
                     return new AnimationClip { name = name, length = length };

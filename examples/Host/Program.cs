@@ -75,6 +75,7 @@ public class Commands
                 Frames(1);
                 break;
             case "show": Show(arg); break;
+            case "panel": GameFacade.Instance.PushUI(Enum.Parse<UIPanelType>(arg)); break;
             default: output.WriteLine("unknown command: " + line); break;
         }
         return true;
@@ -89,6 +90,7 @@ public class Commands
         {
             long due = frames * 1000 / 60 - clock.ElapsedMilliseconds;
             if (due > 0) Thread.Sleep((int)due);
+            else if (due < -100) frames = clock.ElapsedMilliseconds * 60 / 1000; // after waiting for input: paced from now
             frames++;
             Engine.Step();
         }

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using UnityEngine;
 using UnityEngine.SceneManagement;
@@ -50,7 +53,7 @@ public abstract class GameTest : IDisposable
     }
 
     /// <summary>Runs frames, giving sockets time, until the condition holds; false when it never did.</summary>
-    protected static bool Until(Func<bool> condition, float seconds = 3)
+    public static bool Until(Func<bool> condition, float seconds = 3)
     {
         DateTime end = DateTime.Now.AddSeconds(seconds);
         while (!condition())
@@ -65,4 +68,54 @@ public abstract class GameTest : IDisposable
     protected static GameObject Find(string path) => GameObject.Find(path);
     protected static T Find<T>(string path) => GameObject.Find(path).GetComponent<T>();
     protected string Log => log.ToString();
+}
+
+/// <summary>A second program: the host example in a child process, over loopback, with its own PlayerPrefs.</summary>
+public sealed class OtherProgram : IDisposable
+{
+    readonly Process process;
+    readonly List<string> output = new List<string>();
+
+    public OtherProgram()
+    {
+        string prefs = Path.Combine(Path.GetTempPath(), "game-other-" + Guid.NewGuid(), "unity3d", "Game");
+        Directory.CreateDirectory(prefs);
+        File.WriteAllText(Path.Combine(prefs, "PlayerPrefs.json"), "{ \"BroadcastAddress\": \"127.0.0.1\" }");
+        var start = new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "Host.dll")) { RedirectStandardInput = true, RedirectStandardOutput = true };
+        start.Environment["XDG_CONFIG_HOME"] = Path.GetDirectoryName(Path.GetDirectoryName(prefs));
+        process = Process.Start(start);
+        process.OutputDataReceived += (_, e) => { lock (output) if (e.Data != null) output.Add(e.Data); };
+        process.BeginOutputReadLine();
+    }
+
+    /// <summary>Host commands, as a user types them; the program runs frames only inside them ("wait").</summary>
+    public void Send(params string[] commands)
+    {
+        foreach (string command in commands) process.StandardInput.WriteLine(command);
+        process.StandardInput.Flush();
+    }
+
+    public bool Printed(string text)
+    {
+        lock (output) return output.Any(l => l.Contains(text));
+    }
+
+    /// <summary>Both programs run their frames until this one shows <paramref name="text"/> under <paramref name="path"/>.</summary>
+    public bool Shows(string path, string text, int tries = 30)
+    {
+        for (int i = 0; i < tries; i++)
+        {
+            int seen;
+            lock (output) seen = output.Count;
+            Send("wait 0.2", "show " + path);
+            if (GameTest.Until(() => { lock (output) return output.Skip(seen).Any(l => l.Contains(text)); }, 0.5f)) return true;
+        }
+        return false;
+    }
+
+    public void Dispose()
+    {
+        process.Kill();
+        process.Dispose();
+    }
 }

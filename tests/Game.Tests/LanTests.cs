@@ -44,7 +44,7 @@ public class LanTests : GameTest
     }
 
     [Fact]
-    public void QuickStartJoinsTheBroadcastItHears()
+    public void QuickStartConnectsToTheBroadcastItHearsHostsWhenRefusedAndASecondProgramJoins()
     {
         Frames(1);
         Facade.PushUI(UIPanelType.Test);
@@ -53,12 +53,14 @@ public class LanTests : GameTest
         // No frame has run: only a broadcast heard (its own, on 127.0.0.1:7777) can make it a client.
         Assert.True(SpinWait.SpinUntil(() => network.IsClient, 3000));
         UnityTransport transport = network.GetComponent<UnityTransport>();
-        Assert.Equal("127.0.0.1", transport.ConnectionData.Address);
-        Assert.Equal(7777, transport.ConnectionData.Port);
-        Assert.True(Until(PortFree));
-        Frames(2);
-        Assert.False(network.IsServer);
+        Assert.Equal(("127.0.0.1", 7777), (transport.ConnectionData.Address, (int)transport.ConnectionData.Port));
+        Assert.True(Until(() => network.IsHost)); // nobody listens there: refused, it hosts
+        Assert.True(PortFree());
         Assert.False(Find<Test1>(Test).IsInvoking("SendBroadcast"));
+
+        using var other = new OtherProgram();
+        other.Send("wait 0.5", "panel Test", "click " + Test + "/StartGame", "wait 3");
+        Assert.True(Until(() => network.ConnectedClientsIds.SequenceEqual(new ulong[] { 0, 1 }), 20));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -24,7 +25,7 @@ public class LobbyTests : GameTest
     {
         Frames(1);
         Run("click DontDestroy/Canvas/EnterPanel(Clone)");
-        Frames(31);
+        Until(() => Facade.IsOpen(UIPanelType.HallPanel));
         Run("click DontDestroy/Canvas/HallPanel(Clone)/StartRoom");
     }
 
@@ -54,10 +55,9 @@ public class LobbyTests : GameTest
     static void Call(object target, string method, params object[] args) =>
         target.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(target, args);
 
-    /// <summary>Another player's connection and join, as the server receives them.</summary>
+    /// <summary>Another player's join, as the server receives it.</summary>
     static void Join(ulong client, string name)
     {
-        Net.ConnectClient(client);
         Call(Facade.GetComponent<RoomManager>(), "PlayerJoin_ServerRpc",
             JsonUtility.ToJson(new PlayerInfo { clientId = (int)client, playerName = name }));
     }
@@ -143,45 +143,39 @@ public class LobbyTests : GameTest
     }
 
     [Fact]
-    public void JoinRoomStartsTheClientTowardsTheChosenRoomAndJoinsOnConnect()
+    public void JoiningTheRoomOfAnotherProgramSeatsBothAndReadyAndBackMainReachIt()
     {
+        using var a = new OtherProgram();
+        a.Send("wait 1", "click DontDestroy/Canvas/EnterPanel(Clone)", "wait 1", "click DontDestroy/Canvas/HallPanel(Clone)/StartRoom",
+            "wait 0.5", "type " + Panel + "CreateRoom/InputField (Legacy) alpha", "click " + Panel + "CreateRoom/CreateRoom", "wait 0.5");
+        Assert.True(Until(() => a.Printed("PlayerJoin_ServerRpc!1"), 20));
         OpenRoomPanel();
-        using (var udp = new UdpClient())
-        {
-            Answer(udp, List, 1234, "alpha");
-            Answer(udp, List, 5678, "beta", "127.0.0.2", 7780);
-        }
-        Assert.True(Until(() => Content.childCount == 2));
+        Assert.True(Until(() => Content.childCount == 1));
+        Assert.Equal("alpha", Entry(0));
         Run("click " + Panel + "CreateRoom/JoinRoom");
-        Assert.False(Net.IsListening);
-        Assert.NotNull(Find(Panel + "CreateRoom"));
-
-        Content.GetChild(1).GetComponent<Toggle>().isOn = true;
-        Run("click " + Panel + "CreateRoom/JoinRoom");
-        UnityTransport transport = Find<UnityTransport>("DontDestroy/NetworkManager");
-        Assert.Equal(("127.0.0.2", (ushort)7780), (transport.ConnectionData.Address, transport.ConnectionData.Port));
+        Assert.Null(Find(Panel + "Room")); // no room chosen
+        Run("click " + Panel + "CreateRoom/RoomList/Viewport/Content/RoomPrefab(Clone)", "click " + Panel + "CreateRoom/JoinRoom");
         Assert.True(Net.IsClient && !Net.IsHost);
         Assert.Equal("准备", Label(Panel + "Room/Ready/Text"));
-        Assert.Equal(Color.yellow, Find<Image>(Panel + "Room/Ready").color);
-        Frames(1);
+        a.Send("wait 3");
+        Assert.True(Until(() => Facade.Room.players.Count == 2, 5));
+        string me = Facade.PlayerInfo.playerName, host = Facade.Room.players.Single(p => p.clientId == 0).playerName;
         Assert.Equal(1, Facade.PlayerInfo.clientId);
-        Assert.Equal(Facade.PlayerInfo.playerName, Label(Seat + "0/name"));
-    }
+        Assert.Equal((host, me), (Label(Seat + "0/name"), Label(Seat + "1/name")));
+        Assert.True(a.Shows(Seat + "1/name", $"text=\"{me}\""));
 
-    [Fact]
-    public void ReadyOnAndOffFollowsInTheTextAndThePlayersState()
-    {
-        OpenRoomPanel();
-        using (var udp = new UdpClient()) Answer(udp, List, 1234, "alpha");
-        Assert.True(Until(() => Content.childCount == 1));
-        Run("click " + Panel + "CreateRoom/RoomList/Viewport/Content/RoomPrefab(Clone)", "click " + Panel + "CreateRoom/JoinRoom");
-        Frames(1);
         Run("click " + Panel + "Room/Ready");
         Assert.Equal("取消准备", Label(Panel + "Room/Ready/Text"));
-        Assert.Equal(1, Facade.Room.players[0].state);
+        a.Send("wait 2");
+        Assert.True(Until(() => Facade.Room.players.Single(p => p.playerName == me).state == 1));
         Run("click " + Panel + "Room/Ready");
         Assert.Equal("准备", Label(Panel + "Room/Ready/Text"));
-        Assert.Equal(0, Facade.Room.players[0].state);
+        a.Send("wait 2");
+        Assert.True(Until(() => Facade.Room.players.Single(p => p.playerName == me).state == 0));
+
+        Run("click " + Panel + "Room/BackMain");
+        Assert.False(Net.IsListening);
+        Assert.True(a.Shows(Seat + "1/name", "text=\"\""));
     }
 
     [Fact]

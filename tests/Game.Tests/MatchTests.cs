@@ -6,7 +6,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Starts a match from the lobby as the host; a second player (client 1) is played as the server receives it.</summary>
+/// <summary>Starts a match from the lobby as the host; another player's join is played as the server receives it.</summary>
 public abstract class MatchTest : GameTest
 {
     protected const string Canvas = "DontDestroy/Canvas", RoomPanel = Canvas + "/RoomPanel(Clone)", Panel = Canvas + "/CompetitionPanel(Clone)";
@@ -20,19 +20,17 @@ public abstract class MatchTest : GameTest
         Run($"click {Canvas}/HallPanel(Clone)/StartRoom", $"type {RoomPanel}/CreateRoom/InputField (Legacy) alpha", $"click {RoomPanel}/CreateRoom/CreateRoom");
         if (hostSeat != 0) Run($"click {RoomPanel}/Room/team/{hostSeat}");
         if (other < 0) return;
-        NetworkManager.Singleton.ConnectClient(1);
         Call<RoomManager>("PlayerJoin_ServerRpc", JsonUtility.ToJson(new PlayerInfo { clientId = 1, playerName = "B" }));
         int seat = Facade.Room.players.Single(p => p.clientId == 1).playerId;
         if (seat != other) Call<RoomPanelPanel>("ChangeIndex_ServerRpc", seat, other);
         if (ready) Call<RoomPanelPanel>("playerReady_ServerRpc", other, 1);
     }
 
-    /// <summary>Opens the room, starts the game and, with a second player, reports its Main scene loaded.</summary>
-    protected void StartMatch(int other = -1, int hostSeat = 0)
+    /// <summary>Opens the room alone, starts the game and lets the host's piece spawn.</summary>
+    protected void StartMatch(int hostSeat = 0)
     {
-        OpenRoom(other, hostSeat);
+        OpenRoom(-1, hostSeat);
         Run($"click {RoomPanel}/Room/StartGame");
-        if (other >= 0) NetworkMgr.Instance.OnSceneEvent_ServerRPC(1, (int)SceneType.MAIN);
         Frames(10);
     }
 
@@ -63,6 +61,10 @@ public class MatchTests : MatchTest
         Call<RoomPanelPanel>("playerReady_ServerRpc", 1, 1);
         Run($"click {RoomPanel}/Room/StartGame");
         Assert.True(Facade.IsOpen(UIPanelType.MutipleLoad));
+        Frames(10);
+        Assert.NotNull(Find("Ground"));
+        Assert.True(Facade.IsOpen(UIPanelType.MutipleLoad)); // B has not loaded Main: nothing spawns
+        Assert.Empty(Object.FindObjectsByType<PlayerChoose>(FindObjectsSortMode.None));
     }
 
     [Fact]
@@ -84,51 +86,74 @@ public class MatchTests : MatchTest
     }
 
     [Fact]
-    public void EveryoneLoadedClosesTheLoadingPanelAndSpawnsOnePiecePerPlayer()
+    public void TwoProgramsPlayAMatch()
     {
-        OpenRoom(3);
+        using var b = new OtherProgram();
+        OpenRoom(-1, 2); // the host sits after the player who joins
+        b.Send("wait 1", $"click {Canvas}/EnterPanel(Clone)", "wait 1", $"click {Canvas}/HallPanel(Clone)/StartRoom", "wait 1",
+            $"click {RoomPanel}/CreateRoom/RoomList/Viewport/Content/RoomPrefab(Clone)", $"click {RoomPanel}/CreateRoom/JoinRoom", "wait 1",
+            $"click {RoomPanel}/Room/Ready", "wait 1");
+        Assert.True(Until(() => Facade.Room.players.Count == 2 && Facade.Room.players.All(p => p.state == 1), 20));
+        Assert.Equal(0, Facade.Room.players.Single(p => p.clientId == 1).playerId);
         Run($"click {RoomPanel}/Room/StartGame");
-        Frames(10);
-        Assert.NotNull(Find("Ground"));
-        Assert.True(Facade.IsOpen(UIPanelType.MutipleLoad));
-        Assert.Empty(Object.FindObjectsByType<PlayerChoose>(FindObjectsSortMode.None));
+        b.Send("wait 3");
+        Assert.True(Until(() => Object.FindObjectsByType<PlayerChoose>(FindObjectsSortMode.None).Length == 2, 10));
+        Assert.Equal((new Vector3(6, 0.51f, -1), true), (Piece(0).position, Piece(0).GetComponent<NetworkObject>().IsOwner));
+        Assert.Equal((new Vector3(1, 0.51f, -6), false), (Piece(1).position, Piece(1).GetComponent<NetworkObject>().IsOwner));
+        Assert.Equal(new[] { Color.red, Color.red, Color.red }, Hearts("other/p1"));
+        Assert.True(b.Shows("", "小飞机(Clone) (6.00, 0.51, -1.00)"));
+        Assert.True(b.Printed("RoadScope (1.00, 0.51, -6.00)")); // its own piece's tiles
 
-        NetworkMgr.Instance.OnSceneEvent_ServerRPC(1, (int)SceneType.MAIN); // the other player's Main scene is loaded
-        Assert.False(Facade.IsOpen(UIPanelType.MutipleLoad));
-        Assert.Equal(("小飞机(Clone)", new Vector3(1, 0.51f, -6)), (Piece(0).name, Piece(0).position));
-        Assert.Equal(("ikun(Clone)", new Vector3(6, 0.51f, 0)), (Piece(1).name, Piece(1).position));
-        Assert.False(Piece(1).GetComponent<NetworkObject>().IsOwner);
-    }
+        // Both walk two steps, twice: the other program's walk is seen here.
+        b.Send("key Q", "mouse 3 -6", "press 0", "up Q", "wait 4.5", "key Q", "mouse 3 -4", "press 0", "up Q", "wait 2");
+        Run("key Q", "mouse 4 -1", "press 0", "up Q");
+        Assert.True(Until(() => Piece(1).position == new Vector3(3, 0.51f, -6), 10));
+        Assert.True(Until(() => Find<Text>(Panel + "/MyInfos/Q/Count").text == "2", 10));
+        Run("key Q", "mouse 4 -3", "press 0", "up Q");
+        Assert.True(Until(() => Piece(1).position == new Vector3(3, 0.51f, -4) && Piece(0).position == new Vector3(4, 0.51f, -3), 15));
 
-    [Fact]
-    public void EachSeatGetsItsPieceWhenTheHostSitsAfterTheOtherPlayer()
-    {
-        StartMatch(0, hostSeat: 1);
-        Assert.Equal(("ikun(Clone)", new Vector3(0, 0.51f, -6)), (Piece(0).name, Piece(0).position));
-        Assert.Equal(("小飞机(Clone)", new Vector3(1, 0.51f, -6)), (Piece(1).name, Piece(1).position));
+        // Three hits kill; the other program sends Born after its second.
+        for (int hits = 1; hits <= 3; hits++)
+        {
+            Assert.True(Until(() => Find<Text>(Panel + "/MyInfos/W/Count").text != "0", 10));
+            Frames(5);
+            Run("key W", "mouse 3 -4", "press 0", "up W");
+            Assert.True(Until(() => Hearts("other/p1").Count(c => c == Color.gray) == hits));
+            if (hits == 1) Assert.True(b.Shows(Panel + "/MyInfos/HealthyBar", "0.500, 0.500, 0.500"));
+        }
+        Assert.False(Piece(1).GetChild(0).gameObject.activeSelf);
+        Assert.Equal(new Vector3(1, 0.51f, -6), Piece(1).position);
+        Assert.Equal(0.25f, Find<Image>(Panel + "/Compete/Orange/color").fillAmount);
+        b.Send("wait 2");
+        Assert.True(Until(() => Piece(1).GetChild(0).gameObject.activeSelf, 5));
+
+        for (int i = 0; i < 8; i++) NetworkMgr.Instance.OnGameState_ServerRPC(1, GameState.AddScore); // the other player's commits
+        Assert.Equal("粉方胜利！", Find<Text>(Canvas + "/End(Clone)/Text").text);
+        Assert.True(b.Shows(Canvas + "/End(Clone)/Text", "粉方胜利！"));
+        Run($"click {Canvas}/End(Clone)/BackMenu");
+        b.Send("wait 1");
+        Assert.True(Until(() => b.Printed("Disconnected from the server"), 5));
     }
 
     [Fact]
     public void OwnPieceOpensTheCompetitionPanel()
     {
-        StartMatch(3);
+        StartMatch();
         Assert.True(Facade.IsOpen(UIPanelType.CompetitionPanel));
         Assert.Equal(new[] { Color.red, Color.red, Color.red }, Hearts("MyInfos"));
         Assert.Equal("2", Find<Text>(Panel + "/MyInfos/Q/Count").text);
         Assert.Equal("2", Find<Text>(Panel + "/MyInfos/W/Count").text);
         Assert.Equal("小飞机", Find<Image>(Panel + "/MyInfos/headshot/Image").sprite.name);
         Assert.Null(Find(Panel + "/other/p1")); // the host's own seat
-        Assert.Equal(new[] { Color.red, Color.red, Color.red, Color.red }, Hearts("other/p4"));
-        Assert.Equal("ikun", Find<Image>(Panel + "/other/p4/headshot/Image").sprite.name);
         Assert.Empty(Hearts("other/p3"));
     }
 
     [Fact]
     public void OwnPieceSeatsItsRangeTilesOnTheGround()
     {
-        StartMatch(3);
+        StartMatch();
         Transform[] tiles = Children(Find("RoadScope").transform).ToArray();
-        Assert.Equal(25, tiles.Count(t => t.CompareTag("RoadScope"))); // move range 3; the other piece builds none
+        Assert.Equal(25, tiles.Count(t => t.CompareTag("RoadScope"))); // move range 3
         Assert.Equal(13, tiles.Count(t => t.CompareTag("AttackScope"))); // attack range 3, its own tile included
         foreach (Transform t in tiles)
         {

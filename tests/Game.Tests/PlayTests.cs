@@ -82,12 +82,11 @@ public class PlayTests : MatchTest
     }
 
     [Theory, InlineData(0, "1", 2), InlineData(1, "0", 3)]
-    public void ClickingAnAttackTileShootsTheEnemyOnIt(int hostSeat, string left, int cooldown)
+    public void ClickingAnAttackTileFiresTheBulletAndTheChargeComesBack(int hostSeat, string left, int cooldown)
     {
-        StartMatch(2, hostSeat); // the enemy is a 小飞机, named like the host's own 小飞机
+        StartMatch(hostSeat);
         Transform me = Piece(0), bullet = me.Find("Bullet");
         Vector3 target = me.position + Vector3.back;
-        Piece(1).position = target;
         Click("W", target.x, target.z, 10);
         Assert.Equal(left, Text("MyInfos/W/Count").text);
         Assert.True(bullet.gameObject.activeSelf);
@@ -95,43 +94,24 @@ public class PlayTests : MatchTest
         else Assert.InRange(bullet.position.y, 0.5f, 0.87f); // ikun: straight
         Frames(50);
         Assert.False(bullet.gameObject.activeSelf);
-        Assert.Equal(new[] { Color.red, Color.red, Color.gray }, Hearts("other/p3"));
+        if (left == "0")
+        {
+            Click("W", target.x, target.z, 5); // no charge left: nothing
+            Assert.False(bullet.gameObject.activeSelf);
+        }
         Frames(cooldown * 60);
         Assert.Equal(hostSeat == 0 ? "2" : "1", Text("MyInfos/W/Count").text);
     }
 
     [Fact]
-    public void AHitOnTheLastHeartKillsAndTheDeadPieceIsBornAgain()
+    public void TheHostKilledIsBornAfterOneSecond()
     {
-        StartMatch(2);
-        Transform enemy = Piece(1);
-        enemy.position = new Vector3(1, 0.51f, -7);
-        Click("W", 1, -7, 40);
-        Click("W", 1, -7, 40);
-        Click("W", 1, -7, 40); // no attack left: nothing
-        Assert.Equal(new[] { Color.red, Color.gray, Color.gray }, Hearts("other/p3"));
-        Click("W", 1, -7, 70); // a charge is back: the last heart
-        Assert.Equal(new[] { Color.gray, Color.gray, Color.gray }, Hearts("other/p3"));
-        Assert.Equal(new Vector3(6, 0.51f, -1), enemy.position);
-        Assert.False(enemy.GetChild(0).gameObject.activeSelf);
-        Assert.False(enemy.GetComponent<BoxCollider>().enabled);
-        Assert.Equal(0.25f, Image("Compete/Pink/color").fillAmount);
-
-        NetworkMgr.Instance.OnGameState_ServerRPC(1, GameState.Born); // sent by the enemy's own game after a second
-        Frames(31);
-        Assert.True(enemy.GetChild(0).gameObject.activeSelf);
-        Assert.Equal(new[] { Color.red, Color.red, Color.red }, Hearts("other/p3"));
-    }
-
-    [Fact]
-    public void TheHostKilledByTheEnemyIsBornAfterOneSecond()
-    {
-        StartMatch(2);
-        for (int i = 0; i < 3; i++) NetworkMgr.Instance.OnHitPlayer_ServerRPC(1, 0, 1);
+        StartMatch();
+        for (int i = 0; i < 3; i++) NetworkMgr.Instance.OnHitPlayer_ServerRPC(0, 0, 1);
         Frames(50);
         Assert.Equal(new[] { Color.gray, Color.gray, Color.gray }, Hearts("MyInfos"));
         Assert.False(Piece(0).GetChild(0).gameObject.activeSelf);
-        Assert.Equal(0.25f, Image("Compete/Orange/color").fillAmount);
+        Assert.Equal(0.25f, Image("Compete/Pink/color").fillAmount);
         Frames(15);
         Assert.True(Piece(0).GetChild(0).gameObject.activeSelf);
         Frames(31);
@@ -141,10 +121,9 @@ public class PlayTests : MatchTest
     [Fact]
     public void AShotSparesAPieceOfTheShootersTeam()
     {
-        StartMatch(1);
-        Piece(1).position = new Vector3(1, 0.51f, -7);
-        Click("W", 1, -7, 60);
-        Assert.Equal(new[] { Color.red, Color.red, Color.red, Color.red }, Hearts("other/p2"));
+        StartMatch();
+        Click("W", 1, -6, 60); // its own tile
+        Assert.Equal(new[] { Color.red, Color.red, Color.red }, Hearts("MyInfos"));
         Assert.DoesNotContain("Hit player", Log);
     }
 
@@ -161,16 +140,6 @@ public class PlayTests : MatchTest
         Assert.Equal((Color.black, 0.125f), (bag.color, Image("Compete/Pink/color").fillAmount));
         Run("key R", "up R");
         Assert.Equal((Color.black, 0.125f), (bag.color, Image("Compete/Pink/color").fillAmount));
-    }
-
-    [Theory, InlineData(1, "粉方胜利！"), InlineData(2, "橙方胜利！")]
-    public void AFullBarEndsTheMatchWithItsTeamsWin(int seat, string shown)
-    {
-        StartMatch(seat);
-        for (int i = 0; i < 8; i++) NetworkMgr.Instance.OnGameState_ServerRPC(1, GameState.AddScore); // the other player's commits
-        Assert.True(Facade.IsOpen(UIPanelType.End));
-        Assert.Equal(shown, Find<Text>(Canvas + "/End(Clone)/Text").text);
-        Assert.Equal(0, Time.timeScale);
     }
 
     [Fact]
