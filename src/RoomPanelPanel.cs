@@ -281,6 +281,7 @@ public class RoomPanelPanel : BasePanel
                 transform.GetChild(1).gameObject.SetActive(true);
                 // 取消准备
                 ReadyToggle.SetAsLastSibling();
+                ReadyToggle.GetComponent<Toggle>().SetIsOnWithoutNotify(false);
                 ReadyToggle.GetComponent<Image>().color = Color.yellow;
                 ReadyToggle.GetChild(0).GetComponent<Text>().text = "准备";
                 // 监听链接的回调

@@ -183,5 +183,8 @@ namespace UnityEngine.UI
                 onValueChanged.Invoke(on);
             }
         }
+
+        /// <summary>Sets the state and fires nothing.</summary>
+        public void SetIsOnWithoutNotify(bool value) => on = value;
     }
 }

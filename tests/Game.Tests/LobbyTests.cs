@@ -168,14 +168,24 @@ public class LobbyTests : GameTest
         Assert.Equal("取消准备", Label(Panel + "Room/Ready/Text"));
         a.Send("wait 2");
         Assert.True(Until(() => Facade.Room.players.Single(p => p.playerName == me).state == 1));
-        Run("click " + Panel + "Room/Ready");
-        Assert.Equal("准备", Label(Panel + "Room/Ready/Text"));
-        a.Send("wait 2");
-        Assert.True(Until(() => Facade.Room.players.Single(p => p.playerName == me).state == 0));
 
         Run("click " + Panel + "Room/BackMain");
         Assert.False(Net.IsListening);
         Assert.True(a.Shows(Seat + "1/name", "text=\"\""));
+
+        Run("click " + Panel + "CreateRoom/JoinRoom"); // the same room again, ready from the last time
+        Assert.False(Find(Panel + "Room/Ready").GetComponent<Toggle>().isOn);
+        a.Send("wait 3");
+        Assert.True(Until(() => Facade.Room?.players.Count == 2, 5));
+        me = Facade.PlayerInfo.playerName; // a new name each connection
+        Run("click " + Panel + "Room/Ready");
+        Assert.Equal("取消准备", Label(Panel + "Room/Ready/Text"));
+        a.Send("wait 2");
+        Assert.True(Until(() => Facade.Room.players.Single(p => p.playerName == me).state == 1));
+        Run("click " + Panel + "Room/Ready");
+        Assert.Equal("准备", Label(Panel + "Room/Ready/Text"));
+        a.Send("wait 2");
+        Assert.True(Until(() => Facade.Room.players.Single(p => p.playerName == me).state == 0));
     }
 
     [Fact]
