@@ -36,7 +36,11 @@ public class RoomManager : NetworkBehaviour
 
     public void NetworkManager_Connected()
     {
+        _NetworkManager.OnClientStopped -= NetworkManager_OnClientStopped;
         _NetworkManager.OnClientStopped += NetworkManager_OnClientStopped;
+        // 客户端停止后已无法再发离开请求，由服务器在它断开时移除
+        _NetworkManager.OnClientDisconnectCallback -= NetworkManager_OnClientDisconnect;
+        _NetworkManager.OnClientDisconnectCallback += NetworkManager_OnClientDisconnect;
         facade.PlayerInfo.clientId = (int)networkManager.LocalClientId;
         facade.PlayerInfo.playerName = UnityEngine.Random.Range(1000, 9999).ToString();
         Debug.Log("NetworkManager_Connected" + facade.PlayerInfo.playerName);
@@ -51,6 +55,14 @@ public class RoomManager : NetworkBehaviour
     {
         facade.PlayerInfo.state = 0;
         PlayerLeave_ServerRpc(JsonUtility.ToJson(facade.PlayerInfo));
+    }
+    void NetworkManager_OnClientDisconnect(ulong clientId)
+    {
+        PlayerInfo playerInfo = IsServer && facade.Room != null ? facade.Room.players.Find(p => p.clientId == (int)clientId) : null;
+        if (playerInfo != null)
+        {
+            PlayerLeave_ServerRpc(JsonUtility.ToJson(playerInfo));
+        }
     }
     //任意客户端都能向Server请求Rpc来执行该方法
     [Rpc(SendTo.Server)]
@@ -69,6 +81,7 @@ public class RoomManager : NetworkBehaviour
 
         for (int i = 0; i < teamPanel.childCount; i++)
         {
+            teamPanel.GetChild(i).Find("name").GetComponent<UnityEngine.UI.Text>().text = null;
             for (int j = 0; j < facade.Room.players.Count; j++)
             {
                 if (facade.Room.players[j].playerId == i)
@@ -124,6 +137,11 @@ public class RoomManager : NetworkBehaviour
                 break;
             }
         }
+        // 房间已满
+        if (!findIndex)
+        {
+            return;
+        }
 
         facade.Room.players.Add(playerInfoJoin);
         for (int i = 0; i < teamPanel.childCount; i++)
@@ -155,6 +173,7 @@ public class RoomManager : NetworkBehaviour
         facade.Room = JsonUtility.FromJson<PlayerRoom>(playerRoom);
         for (int i = 0; i < teamPanel.childCount; i++)
         {
+            teamPanel.GetChild(i).Find("name").GetComponent<UnityEngine.UI.Text>().text = null;
             for (int j = 0; j < facade.Room.players.Count; j++)
             {
                 if (facade.Room.players[j].playerId == i)

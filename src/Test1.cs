@@ -25,6 +25,7 @@ public class Test1 : BasePanel
     /// </summary>
     byte[] _broadcastData = Encoding.ASCII.GetBytes("UnityGameBroadcast");
     bool isConnecting;
+    float searchStartTime;
     List<string> _foundServers = new List<string>();
     public override void OnEnter()
     {
@@ -32,20 +33,19 @@ public class Test1 : BasePanel
         _unityTransport = networkManager.GetComponent<UnityTransport>();
     }
     /// <summary>
-    /// isConnecting hands control to Update, which starts a host on a later frame if no client or
-    /// server is running by then.
+    /// isConnecting hands control to Update, which starts a host if no client or server is running
+    /// once the search has lasted longer than one broadcast interval. Only a host broadcasts, so a
+    /// searcher never takes another searcher for a host.
     /// </summary>
     public void StartGame()  //点击开始游戏时调用
     {
         isConnecting = true;
+        searchStartTime = Time.time;
         // Initialize UDP clients
         if (_udpClient == null || !_udpClient.Client.IsBound)
         {
             InitializeClients();
         }
-
-        // Send broadcast
-        SendBroadcast();
 
         // Begin listening for responses
         BeginListening();
@@ -141,7 +141,11 @@ public class Test1 : BasePanel
     {
         try
         {
-         
+            // 监听已被关闭（开主机或连接时），这次接收作废
+            if (_udpClient == null)
+            {
+                return;
+            }
             IPEndPoint remoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
             byte[] receivedData = _udpClient.EndReceive(result, ref remoteEndPoint);
             // Anything other than the exact announcement bytes is dropped, and listening resumes
@@ -154,7 +158,8 @@ public class Test1 : BasePanel
             IPAddress address = remoteEndPoint.Address;
             Debug.Log($"Received broadcast from {address}");
 
-            ConnectToServer(address.ToString());
+            // 回到主线程再连接
+            UnityMainThreadDispatcher.Instance().Enqueue(() => ConnectToServer(address.ToString()));
         }
         catch (SocketException e)
         {
@@ -201,13 +206,18 @@ public class Test1 : BasePanel
         CloseListening();
     }
 
+    /// <summary>
+    /// The listener is closed first so the transport can bind port 7777; the host then broadcasts
+    /// every 5 seconds so players who search later find it.
+    /// </summary>
     void CreateHost()
     {
         isConnecting = false;
+        CloseListening();
         _unityTransport.SetConnectionData("0.0.0.0", 7777);
         networkManager.StartHost();
-        CloseListening();
-
+        _udpBroadcastClient = new UdpClient();
+        SendBroadcast();
     }
     /// <summary>
     /// Every field is nulled after disposal, so this can run again from Update, OnDestroy or a
@@ -245,8 +255,9 @@ public class Test1 : BasePanel
             {
                 CloseListening();
             }
-            else if (!networkManager.IsClient && !networkManager.IsServer)
+            else if (!networkManager.IsClient && !networkManager.IsServer && Time.time - searchStartTime > 6f)
             {
+                // A host broadcasts every 5 seconds, so a search that heard none by now hosts.
                 // CreateHost clears isConnecting, so hosting is started only once per StartGame.
                 CreateHost();
             }

@@ -66,6 +66,8 @@ namespace Unity.Netcode
         public NetworkSpawnManager SpawnManager { get; } = new NetworkSpawnManager();
 
         public event Action<ulong> OnClientConnectedCallback;
+        /// <summary>Raised on the server when a client's connection ends.</summary>
+        public event Action<ulong> OnClientDisconnectCallback;
         public event Action<bool> OnClientStopped;
 
         void Awake()
@@ -218,6 +220,7 @@ namespace Unity.Netcode
                     connectedClientsIds = connectedClientsIds.Where(c => c != id).ToList();
                 }
                 Debug.Log("[Netcode] Client " + id + " disconnected");
+                OnClientDisconnectCallback?.Invoke(id);
                 return;
             }
             Debug.LogWarning("[Netcode] Disconnected from the server");

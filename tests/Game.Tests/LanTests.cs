@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -44,48 +45,43 @@ public class LanTests : GameTest
     }
 
     [Fact]
-    public void QuickStartConnectsToTheBroadcastItHearsHostsWhenRefusedAndASecondProgramJoins()
+    public void QuickStartSearchesThenHostsAndBroadcastsAndASecondProgramJoins()
     {
         Frames(1);
         Facade.PushUI(UIPanelType.Test);
         Run("click " + Test + "/StartGame");
         NetworkManager network = NetworkManager.Singleton;
-        // No frame has run: only a broadcast heard (its own, on 127.0.0.1:7777) can make it a client.
-        Assert.True(SpinWait.SpinUntil(() => network.IsClient, 3000));
-        UnityTransport transport = network.GetComponent<UnityTransport>();
-        Assert.Equal(("127.0.0.1", 7777), (transport.ConnectionData.Address, (int)transport.ConnectionData.Port));
-        Assert.True(Until(() => network.IsHost)); // nobody listens there: refused, it hosts
+        Frames(60);
+        Assert.False(network.IsClient); // a searcher sends nothing to take for a host
+        Assert.False(PortFree());
+        Assert.True(Until(() => network.IsHost, 10)); // none heard for longer than a broadcast interval
+        Assert.Equal("0.0.0.0", network.GetComponent<UnityTransport>().ConnectionData.Address);
         Assert.True(PortFree());
-        Assert.False(Find<Test1>(Test).IsInvoking("SendBroadcast"));
+        Assert.True(Find<Test1>(Test).IsInvoking("SendBroadcast")); // the host announces itself
 
         using var other = new OtherProgram();
-        other.Send("wait 0.5", "panel Test", "click " + Test + "/StartGame", "wait 3");
-        Assert.True(Until(() => network.ConnectedClientsIds.SequenceEqual(new ulong[] { 0, 1 }), 20));
+        other.Send("wait 0.5", "panel Test", "click " + Test + "/StartGame", "wait 8");
+        Assert.True(Until(() => network.ConnectedClientsIds.SequenceEqual(new ulong[] { 0, 1 }), 25));
     }
 
     [Fact]
-    public void QuickStartHostsWhenNoBroadcastIsHeardByTheNextFrame()
+    public void QuickStartConnectsOnTheFrameLoopToTheHostItHearsAndHostsWhenRefused()
     {
-        // A socket bound to the broadcast address itself takes the datagram before the panel's 0.0.0.0:7777.
-        using var thief = new UdpClient { ExclusiveAddressUse = false };
-        thief.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
-        thief.Client.Bind(new IPEndPoint(IPAddress.Loopback, 7777));
-        thief.Client.ReceiveTimeout = 3000;
         Frames(1);
         Facade.PushUI(UIPanelType.Test);
         Run("click " + Test + "/StartGame");
-        Test1 panel = Find<Test1>(Test);
-        Assert.Equal("UnityGameBroadcast", Receive(thief));
-        Assert.True(panel.IsInvoking("SendBroadcast"));
-        thief.Close();
-        Assert.False(PortFree()); // the panel listens on 7777
-
-        Frames(1);
         NetworkManager network = NetworkManager.Singleton;
-        Assert.True(network.IsHost);
-        Assert.Equal("0.0.0.0", network.GetComponent<UnityTransport>().ConnectionData.Address);
+        using (var host = new UdpClient())
+            foreach (string message in new[] { "hello", "UnityGameBroadcast" })
+                host.Send(Encoding.ASCII.GetBytes(message), message.Length, "127.0.0.1", 7777);
+        Assert.True(SpinWait.SpinUntil(() => Log.Contains("Received broadcast from 127.0.0.1"), 3000));
+        Assert.Contains("Ignored unexpected message from 127.0.0.1", Log);
+        Thread.Sleep(200);
+        Assert.False(network.IsClient || PortFree()); // nothing done on the socket thread
+        Frames(1);
         Assert.True(PortFree());
-        Assert.False(panel.IsInvoking("SendBroadcast"));
+        Assert.True(Until(() => Log.Contains("Cannot connect to 127.0.0.1:7777")));
+        Assert.True(Until(() => network.IsHost, 10)); // nobody listens there: refused, it hosts
     }
 
     [Fact]
@@ -103,11 +99,12 @@ public class LanTests : GameTest
                 Assert.Equal("ServerInfoMessage", Receive(client));
             }
         }
+        int before = Log.Length;
         Object.Destroy(responder);
         Frames(1);
         Assert.True(PortFree());
-        // Its pending receive ends with an exception on a pool thread: logged, the process goes on.
-        Assert.True(Until(() => Log.Contains("ObjectDisposedException")));
+        Thread.Sleep(200);
+        Assert.DoesNotContain("ObjectDisposedException", Log.Substring(before)); // its pending receive ends quietly
     }
 
     [LoopbackScanFact]
@@ -117,13 +114,28 @@ public class LanTests : GameTest
         Assert.True(ScanStaysOnLoopback()); // guard: never scan a LAN
         var listener = new TcpListener(mine, 5000);
         listener.Start();
+        // A host that does not answer: its one-place backlog is taken.
+        byte[] next = mine.GetAddressBytes();
+        next[3]++;
+        var busy = new TcpListener(new IPAddress(next), 5000);
+        busy.Start(0);
+        using var queued = new TcpClient();
+        queued.Connect(new IPAddress(next), 5000);
         try
         {
             Frames(1);
             new GameObject("Scanner").AddComponent<LocalNetworkScanner>().StartScan();
+            long longest = 0;
+            for (int i = 0; i < 300; i++)
+            {
+                var frame = Stopwatch.StartNew();
+                Frames(1);
+                longest = System.Math.Max(longest, frame.ElapsedMilliseconds);
+            }
+            Assert.InRange(longest, 0, 500); // no frame waits on the host that does not answer
             Assert.True(Until(() => Log.Contains("Scan completed."), 30));
         }
-        finally { listener.Stop(); }
+        finally { listener.Stop(); busy.Stop(); }
         Assert.Contains("Local IP Address: " + mine, Log);
         Assert.Single(Log.Split('\n'), l => l.StartsWith("Host found at "));
         Assert.Contains("Host found at " + mine, Log);

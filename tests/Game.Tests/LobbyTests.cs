@@ -186,6 +186,9 @@ public class LobbyTests : GameTest
         Assert.Equal("准备", Label(Panel + "Room/Ready/Text"));
         a.Send("wait 2");
         Assert.True(Until(() => Facade.Room.players.Single(p => p.playerName == me).state == 0));
+
+        Net.Shutdown(); // the game closes without BackMain: the host frees the seat all the same
+        Assert.True(a.Shows(Seat + "1/name", "text=\"\""));
     }
 
     [Fact]
@@ -204,6 +207,10 @@ public class LobbyTests : GameTest
         Call(panel, "playerReady_ServerRpc", 2, 0);
         Assert.Equal("等待准备", Label(Panel + "Room/StartGame/Text"));
         Assert.Equal(0, Facade.Room.players.Find(p => p.playerId == 2).state);
+
+        Join(4, "p4"); // the room is full
+        Assert.Equal(4, Facade.Room.players.Count);
+        Assert.Equal(new[] { 0, 1, 2, 3 }, Facade.Room.players.Select(p => p.playerId).OrderBy(id => id));
     }
 
     [Fact]
