@@ -39,6 +39,7 @@ public class CameraMove : MonoBehaviour
         if (Input.GetAxis("Mouse ScrollWheel") != 0)
         {
             var amount = Input.GetAxis("Mouse ScrollWheel");
+            float lastSize = aimOrthographicSize;
             // Scrolling forward gives a positive amount and shrinks the size, which zooms in. For
             // example, size 6 with amount 0.1 becomes 6 - 0.2 = 5.8, kept within 1 to 15.
             aimOrthographicSize = Mathf.Clamp(aimOrthographicSize - amount * 2, 1, 15);
@@ -48,7 +49,7 @@ public class CameraMove : MonoBehaviour
             //开启动画协程，平滑相机拉近/拉远
             StartCoroutine(SmoothCameraZoom(TargetSize, 0.15f));
             //调整摄像机平移速度，使速度更符合使用体验
-            Speed -= amount * 10;
+            Speed -= (lastSize - aimOrthographicSize) * 5;
         }
         //视角平移
         //判定鼠标右键按下，采用GetMouseButton
@@ -74,16 +75,15 @@ public class CameraMove : MonoBehaviour
         }
     }
     /// <summary>
-    /// SmoothDamp is driven for only duration seconds, with the same value as its smooth time. Any
-    /// gap left is not closed by this call, but aimOrthographicSize keeps the clamped goal for the
-    /// next scroll.
+    /// SmoothDamp is driven for at least duration seconds, with the same value as its smooth time,
+    /// and on until the size is within 0.01 of the target.
     /// </summary>
     private IEnumerator SmoothCameraZoom(float targetSize, float duration)
     {
         float currentV = 0f;
         float startTime = Time.time;
 
-        while (Time.time < startTime + duration)
+        while (Time.time < startTime + duration || Mathf.Abs(_camera.orthographicSize - targetSize) > 0.01f)
         {
             _camera.orthographicSize = Mathf.SmoothDamp(_camera.orthographicSize, targetSize,
                 ref currentV, duration);

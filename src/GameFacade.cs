@@ -122,13 +122,14 @@ public class GameFacade : MonoBehaviour
     /// <summary>
     /// Only the server acts. It marks the reporting client with state 3, counts room players in
     /// state 3, and spawns once the count equals the room size. A client reporting again has no new
-    /// effect until then.
+    /// effect.
     /// </summary>
     private void OnSceneEvent(int clientId, int state)
     {
         if(NetworkManager.Singleton.IsServer)
         {
             //玩家状态改为场景加载完成状态
+            bool loaded = false;
             for (int i = 0; i < roomList.players.Count; i++)
             {
                 if(roomList.players[i].clientId == clientId)
@@ -136,6 +137,7 @@ public class GameFacade : MonoBehaviour
                     if (roomList.players[i].state != 3)
                     {
                         roomList.players[i].state = 3;
+                        loaded = true;
                     }
                 }
             }
@@ -149,10 +151,10 @@ public class GameFacade : MonoBehaviour
                 }
             }
             //判断人数，如果都加载完毕，就生成角色
-            if (state3Count == roomList.players.Count)
+            if (loaded && state3Count == roomList.players.Count)
             {
-                // Reached every time the count matches, so a later report after everyone is marked
-                // would spawn the characters again.
+                // Only the report that completes the count gets here, so a repeated report spawns
+                // nothing again.
                 Debug.Log("所有场景加载完毕");
                 //开始游戏
                 NetworkMgr.Instance.OnGameState_ServerRPC(0, GameState.Ready);
@@ -183,11 +185,10 @@ public class GameFacade : MonoBehaviour
                             case (int)PlayerId.ATK2: characterObj.transform.position = new Vector3(6f, 0.51f, -1f); item = "小飞机"; break;
                             case (int)PlayerId.TANK2: characterObj.transform.position = new Vector3(6f, 0.51f, 0f); item = "ikun"; break;
                         }
-                        // Ownership goes to the client id at the same index i in
-                        // ConnectedClientsIds, which pairs room order with connection order. The
-                        // second argument ties the object's lifetime to its scene.
+                        // Ownership goes to the player's own client. The second argument ties the
+                        // object's lifetime to its scene.
                         characterObj.GetComponent<NetworkObject>().SpawnWithOwnership(
-                            NetworkManager.Singleton.ConnectedClientsIds[i],true);
+                            (ulong)players[i].clientId,true);
                     }
                 }
             }

@@ -130,9 +130,10 @@ public class PlayerChoose : NetworkBehaviour
     }
     private void ResetRoadScopePos()
     {
-        // RaycastAll returns hits in no fixed order, and the first one on the Ground layer is
-        // used.
+        // RaycastAll returns hits in no fixed order, so they are sorted nearest first and the
+        // nearest one on the Ground layer is used.
         RaycastHit[] hits = Physics.RaycastAll(transform.position, Vector3.down);
+        Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
         for (int i = 0; i < hits.Length; i++)
         {
             if (hits[i].transform.gameObject.layer.Equals(LayerMask.NameToLayer("Ground")))
@@ -334,7 +335,7 @@ public class PlayerChoose : NetworkBehaviour
                 case "小飞机":
                     // 定义抛物线的最高点
                     // 假设抛物线的控制点是起始点和目标点的中点，并在高度上增加一个偏移量
-                    float deltaX = Mathf.Abs(startpos.x - pos.x);
+                    float deltaX = pos.x - startpos.x;
                     float offsetHeight = 2f;
                     // The control point is 2 units above the higher end. For example, start
                     // (0,0.35,0) and target (2,0,4) give the control point (1,2.35,2).
@@ -692,6 +693,10 @@ public class PlayerChoose : NetworkBehaviour
             if (paths == null)
             {
                 Debug.LogWarning("没有找到路径");
+                // 取消这次选择，恢复操作
+                scopeDic[targetPoint].GetComponent<ScopeEffect>().OnRoadExit();
+                roads.Clear();
+                isRun = false;
                 return;
             }
 

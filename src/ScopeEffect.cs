@@ -79,11 +79,10 @@ public class ScopeEffect : NetworkBehaviour
 
     public void OnRoadExit()
     {
-        isMouseDown = false;
-        
         ChooseCount--;
         if (ChooseCount == 0)
         {
+            isMouseDown = false;
             spriteRenderer.color = new Color(0.2215379f, 0.529485f, 0.9245283f); //(56, 135, 236)
             
                 
@@ -102,6 +101,8 @@ public class ScopeEffect : NetworkBehaviour
         // Casts along -forward for up to 150 units on the Ground layer only; no hit hides the tile
         // as blocked.
         hits = Physics.RaycastAll(transform.position, direction, 150, LayerMask.GetMask("Ground"));
+        // RaycastAll has no fixed order: the nearest surface first
+        Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
         if (hits.Length != 0)
         {
             // Rounds to hundredths and adds 0.01 so the sprite sits just above the surface, e.g. a
@@ -137,8 +138,8 @@ public class ScopeEffect : NetworkBehaviour
             }
             else if (colliders[0].gameObject.layer.Equals(LayerMask.NameToLayer("Ground")))
             {
-                // Top of the ground collider: its center height plus half its bounds height.
-                float heihgt = colliders[0].transform.position.y + colliders[0].bounds.size.y / 2;
+                // Top of the ground collider's bounds.
+                float heihgt = colliders[0].bounds.max.y;
                 transform.position = new Vector3(transform.position.x, Mathf.Round(heihgt * 100f) / 100f + 0.01f, transform.position.z);
                 if (gameObject.tag.Equals("RoadScope"))  //如果为MoveScope则加入字典
                 {
@@ -149,10 +150,8 @@ public class ScopeEffect : NetworkBehaviour
                 return;
             }
         }
-        else
-        {
-            // With nothing overlapping, falls back to the downward raycast.
-            CollisionDetectionDown();
-        }
+        // With nothing overlapping, or neither ground nor obstacle first, falls back to the
+        // downward raycast.
+        CollisionDetectionDown();
     }
 }

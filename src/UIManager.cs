@@ -139,7 +139,10 @@ public class UIManager : IManager
         closeBtn.GetComponent<Button>().onClick.AddListener(() =>
         {
             TriggerButtonClick(closeBtn.name, audioSource);
-            PopPanel();
+            // 关闭按钮所在的面板
+            BasePanel panel = parent.GetComponent<BasePanel>();
+            panelStack.Remove(panel);
+            panel.OnExit();
         });
     }
     

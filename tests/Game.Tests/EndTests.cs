@@ -97,10 +97,11 @@ public class EndTests : GameTest
     }
 
     [Fact]
-    public void PushUiSetsTextAndAddsOneCloseButtonThatClosesTheTopPanelWithAClick()
+    public void PushUiSetsTextAndAddsOneCloseButtonThatClosesItsPanelWithAClick()
     {
         Frames(1);
         Facade.PushUI(UIPanelType.End, null, "平局", null, true);
+        Facade.PushUI(UIPanelType.HallPanel);
         Facade.PushUI(UIPanelType.End, null, "平局", null, true);
         Transform end = Find(C + "End(Clone)").transform;
         Assert.Equal("平局", end.Find("Text").GetComponent<Text>().text);
@@ -109,6 +110,7 @@ public class EndTests : GameTest
         AudioSource ui = Find<AudioSource>("DontDestroy/Canvas");
         Run("click " + C + "End(Clone)/Close(Clone)");
         Assert.False(Facade.IsOpen(UIPanelType.End));
+        Assert.True(Facade.IsOpen(UIPanelType.HallPanel));
         Assert.True(Facade.IsOpen(UIPanelType.Enter));
         Assert.Equal("click", ui.clip.name);
         Assert.Equal(0.5f, ui.volume);

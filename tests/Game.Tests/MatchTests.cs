@@ -95,6 +95,7 @@ public class MatchTests : MatchTest
             $"click {RoomPanel}/Room/Ready", "wait 1");
         Assert.True(Until(() => Facade.Room.players.Count == 2 && Facade.Room.players.All(p => p.state == 1), 20));
         Assert.Equal(0, Facade.Room.players.Single(p => p.clientId == 1).playerId);
+        Facade.Room.players.Reverse(); // joins may reach the server out of connection order
         Run($"click {RoomPanel}/Room/StartGame");
         b.Send("wait 3");
         Assert.True(Until(() => Object.FindObjectsByType<PlayerChoose>(FindObjectsSortMode.None).Length == 2, 10));
@@ -146,6 +147,10 @@ public class MatchTests : MatchTest
         Assert.Equal("小飞机", Find<Image>(Panel + "/MyInfos/headshot/Image").sprite.name);
         Assert.Null(Find(Panel + "/other/p1")); // the host's own seat
         Assert.Empty(Hearts("other/p3"));
+
+        NetworkMgr.Instance.OnSceneEvent_ServerRPC(0, (int)SceneType.MAIN); // Main reported again
+        Frames(2);
+        Assert.Single(Object.FindObjectsByType<PlayerChoose>(FindObjectsSortMode.None));
     }
 
     [Fact]

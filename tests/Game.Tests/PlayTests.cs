@@ -49,6 +49,11 @@ public class PlayTests : MatchTest
         Transform piece = Piece(0);
         Click("Q", 4, -6, 5); // grey: nothing
         Assert.Equal(new Vector3(1, 0.51f, -6), piece.position);
+        (int, int)[] walls = { (2, -6), (4, -6), (3, -5), (3, -7) };
+        foreach (var (x, z) in walls) Tile(x, z).GetComponent<ScopeEffect>().IsObstacle = true;
+        Click("Q", 3, -6, 5); // walled off: no path
+        foreach (var (x, z) in walls) Tile(x, z).GetComponent<ScopeEffect>().IsObstacle = false;
+        Assert.Equal(Blue, Tile(3, -6).color);
 
         Click("Q", 2, -5); // Commit, 2 steps round the hole
         Assert.Equal("0", Text("MyInfos/Q/Count").text);
@@ -86,13 +91,13 @@ public class PlayTests : MatchTest
     {
         StartMatch(hostSeat);
         Transform me = Piece(0), bullet = me.Find("Bullet");
-        Vector3 target = me.position + Vector3.back;
-        Click("W", target.x, target.z, 10);
+        Vector3 target = me.position + Vector3.left;
+        Click("W", target.x, target.z, 3);
         Assert.Equal(left, Text("MyInfos/W/Count").text);
         Assert.True(bullet.gameObject.activeSelf);
-        if (hostSeat == 0) Assert.True(bullet.position.y > 1.5f); // 小飞机: an arc
+        if (hostSeat == 0) Assert.True(bullet.position.y > 1.5f && bullet.position.x < me.position.x); // 小飞机: an arc towards the target
         else Assert.InRange(bullet.position.y, 0.5f, 0.87f); // ikun: straight
-        Frames(50);
+        Frames(57);
         Assert.False(bullet.gameObject.activeSelf);
         if (left == "0")
         {
