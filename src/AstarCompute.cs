@@ -23,13 +23,11 @@ public class AstarCompute : MonoBehaviour
     /// </summary>
     public List<Vector3> FindPath(Vector3 start, Vector3 end)
     {
-        float submitTime =  UnityEngine.Time.time;
         HashSet<Vector3> openSet = new HashSet<Vector3>();
         HashSet<Vector3> closedSet = new HashSet<Vector3>();
 
         // startScope is reused as the current tile being expanded, not only as the start.
         Vector3 startScope = start;
-        Vector3 endScope = end;
 
         //使用Dictionary来存储，从key 走到 value 是最近路线
         Dictionary<Vector3, Vector3> cameFrom = new Dictionary<Vector3, Vector3>();
@@ -60,9 +58,9 @@ public class AstarCompute : MonoBehaviour
             startScope = GetLowestFValue(openSet, fScores);
             // The search stops as soon as end is the cheapest open tile. If start equals end, the
             // result is a one-element path.
-            if (startScope == endScope)
+            if (startScope == end)
             {
-                return ReconstructPath(cameFrom, endScope);
+                return ReconstructPath(cameFrom, end);
             }
 
             openSet.Remove(startScope);
@@ -98,9 +96,7 @@ public class AstarCompute : MonoBehaviour
         // This runs only on failure. It logs whether start and end are registered tiles, which
         // tells an unknown tile apart from a walled-off one.
         Debug.Log("Start A*" + start + " " + end);
-        GameObject ca;
-        GameObject cb;
-        Debug.Log(scopeDic.TryGetValue(start, out ca)+ ":" + scopeDic.TryGetValue(end, out cb));
+        Debug.Log(scopeDic.TryGetValue(start, out _)+ ":" + scopeDic.TryGetValue(end, out _));
         return null;
     }
 

@@ -43,11 +43,10 @@ public class CameraMove : MonoBehaviour
             // Scrolling forward gives a positive amount and shrinks the size, which zooms in. For
             // example, size 6 with amount 0.1 becomes 6 - 0.2 = 5.8, kept within 1 to 15.
             aimOrthographicSize = Mathf.Clamp(aimOrthographicSize - amount * 2, 1, 15);
-            float TargetSize = aimOrthographicSize;
             //设置停止所有协程，防止冲突
             StopAllCoroutines();
             //开启动画协程，平滑相机拉近/拉远
-            StartCoroutine(SmoothCameraZoom(TargetSize, 0.15f));
+            StartCoroutine(SmoothCameraZoom(aimOrthographicSize, 0.15f));
             //调整摄像机平移速度，使速度更符合使用体验
             Speed -= (lastSize - aimOrthographicSize) * 5;
         }

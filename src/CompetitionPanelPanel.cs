@@ -415,10 +415,7 @@ public class CompetitionPanelPanel : BasePanel
         for (int i = 0; i < facade.Room.players.Count; i++)
         {
             Transform tf = null;
-            int num = facade.Room.players[i].playerId;
-
-
-            switch (num)
+            switch (facade.Room.players[i].playerId)
             {
                 case 0:
                     tf = p1;

@@ -226,7 +226,7 @@ public class GameFacade : MonoBehaviour
         }
         // Depends on an object named "DontDestroy" existing in the first scene, and keeps it alive
         // across scene loads.
-        DontDestroyOnLoad(GameObject.Find("DontDestroy").gameObject);
+        DontDestroyOnLoad(GameObject.Find("DontDestroy"));
     }
     void Update()
     {

@@ -468,7 +468,7 @@ public class PlayerChoose : NetworkBehaviour
 
         // The loop starts at 1 because path[0] is the start tile (the origin passed to FindPath),
         // which the piece already stands on.
-        for (global::System.Int32 i = 1; i < path.Count; i++)
+        for (int i = 1; i < path.Count; i++)
         {
             // Path points are used as scopeDic keys here. ToRoadByNav copied each tile's y into
             // the path, and UpdateDict re-keys tiles when they shift, so the key matches only

@@ -18,8 +18,7 @@ public class UIPanelInfo : ISerializationCallbackReceiver
     public void OnAfterDeserialize()
     {
         // 在反序列化后将字符串转换为 UIPanelType 枚举
-        UIPanelType panelTypes = (UIPanelType)Enum.Parse(typeof(UIPanelType), panelTypeString);
-        this.panelType = panelTypes;
+        this.panelType = (UIPanelType)Enum.Parse(typeof(UIPanelType), panelTypeString);
     }
 
     public void OnBeforeSerialize()
