@@ -26,8 +26,7 @@ public class AstarCompute : MonoBehaviour
         HashSet<Vector3> openSet = new HashSet<Vector3>();
         HashSet<Vector3> closedSet = new HashSet<Vector3>();
 
-        // startScope is reused as the current tile being expanded, not only as the start.
-        Vector3 startScope = start;
+        Vector3 current = start;
 
         //使用Dictionary来存储，从key 走到 value 是最近路线
         Dictionary<Vector3, Vector3> cameFrom = new Dictionary<Vector3, Vector3>();
@@ -38,12 +37,12 @@ public class AstarCompute : MonoBehaviour
         Dictionary<Vector3, float> fScores = new Dictionary<Vector3, float>();
 
         //取出 所有 视图网格
-        foreach (var obstacle in scopeDic.Keys)
+        foreach (var tile in scopeDic.Keys)
         {
-            // Seeding every known tile with MaxValue lets the indexers at 65 and 68 read any
+            // Seeding every known tile with MaxValue lets the gScores lookups below read any
             // neighbour, since neighbours always come from scopeDic keys.
-            gScores[obstacle] = float.MaxValue;
-            fScores[obstacle] = float.MaxValue;
+            gScores[tile] = float.MaxValue;
+            fScores[tile] = float.MaxValue;
         }
         // Start is set after the loop, so it gets scores even when it is not a key in scopeDic.
         gScores[start] = 0;
@@ -55,18 +54,18 @@ public class AstarCompute : MonoBehaviour
         {
 
             //取出 f 最小格子
-            startScope = GetLowestFValue(openSet, fScores);
+            current = GetLowestFValue(openSet, fScores);
             // The search stops as soon as end is the cheapest open tile. If start equals end, the
             // result is a one-element path.
-            if (startScope == end)
+            if (current == end)
             {
                 return ReconstructPath(cameFrom, end);
             }
 
-            openSet.Remove(startScope);
-            closedSet.Add(startScope);
+            openSet.Remove(current);
+            closedSet.Add(current);
             //记录cameFrom，保存路径
-            foreach (var neighbor in GetNeighbors(startScope))
+            foreach (var neighbor in GetNeighbors(current))
             {
                 // Closed tiles are skipped because the unit cost and the Manhattan estimate mean
                 // they already hold their best g.
@@ -76,12 +75,12 @@ public class AstarCompute : MonoBehaviour
                 }
 
                 //相邻格子的实际代价 gScore 加 1
-                float tentativeGScore = gScores[startScope] + 1;
+                float tentativeGScore = gScores[current] + 1;
 
                 //放入openList
                 if (!openSet.Contains(neighbor) || tentativeGScore < gScores[neighbor])
                 {
-                    cameFrom[neighbor] = startScope;
+                    cameFrom[neighbor] = current;
                     gScores[neighbor] = tentativeGScore;
                     fScores[neighbor] = gScores[neighbor] + Heuristic(neighbor, end);
 

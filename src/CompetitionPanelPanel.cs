@@ -488,7 +488,7 @@ public class CompetitionPanelPanel : BasePanel
 
     private void Update()
     {
-        if (InMoveCD) { Timer(); }
+        if (InMoveCD) { MoveTimer(); }
         if (InAttackCD) { AttackTimer(); }
         if (InDieCD) { DieTimer(); }
     }
@@ -528,7 +528,7 @@ public class CompetitionPanelPanel : BasePanel
     /// <summary>
     /// The same recharge loop as AttackTimer, for move charges.
     /// </summary>
-    private void Timer()
+    private void MoveTimer()
     {
         moveTimer.fillAmount += Time.deltaTime / moveCD;
         if (moveTimer.fillAmount >= 1)

@@ -8,17 +8,17 @@ using UnityEngine.UI;
 /// </summary>
 public class EnterPanel : BasePanel
 {
-    private Text textImg;
+    private Text blinkText;
     private bool isClick;
     private float startTime;
 
     public override void OnEnter()
     {
         base.OnEnter();
-        textImg = this.transform.GetChild(0).GetComponent<Text>();
+        blinkText = this.transform.GetChild(0).GetComponent<Text>();
 
         startTime = Time.time;
-        StartCoroutine(Enumerator());
+        StartCoroutine(Blink());
     }
 
     public void Click()
@@ -26,7 +26,7 @@ public class EnterPanel : BasePanel
         isClick = true;
     }
 
-    public IEnumerator Enumerator()
+    public IEnumerator Blink()
     {
         while (!isClick)
         {
@@ -34,10 +34,10 @@ public class EnterPanel : BasePanel
             // PingPong over one second fades alpha up and back down. Example: 1.5 seconds in gives
             // alpha 0.5.
             float alpha = Mathf.Lerp(0f, 1f, Mathf.PingPong(elapsedTime, 1.0f));
-            textImg.color = new Color(textImg.color.r, textImg.color.g, textImg.color.b, alpha);
+            blinkText.color = new Color(blinkText.color.r, blinkText.color.g, blinkText.color.b, alpha);
             yield return null;
         }
-        textImg.color = Color.white;
+        blinkText.color = Color.white;
         yield return new WaitForSeconds(0.5f);
         uiMgr.PopPanel(UIPanelType.Enter);
         uiMgr.PushUI(UIPanelType.HallPanel);

@@ -37,7 +37,7 @@ public class GameFacade : MonoBehaviour
     
     private AudioSource uiAudioSource;
 
-    public PlayerRoom roomList = new PlayerRoom();
+    public PlayerRoom room = new PlayerRoom();
     public PlayerInfo playerInfo = new PlayerInfo();
     private ScoreManager scoreMgr;
 
@@ -65,7 +65,7 @@ public class GameFacade : MonoBehaviour
         }
     }
 
-    public PlayerRoom Room { get => roomList; set => roomList = value; }
+    public PlayerRoom Room { get => room; set => room = value; }
     public PlayerInfo PlayerInfo { get => playerInfo; set => playerInfo = value; }
 
     /// <summary>
@@ -130,28 +130,28 @@ public class GameFacade : MonoBehaviour
         {
             //玩家状态改为场景加载完成状态
             bool loaded = false;
-            for (int i = 0; i < roomList.players.Count; i++)
+            for (int i = 0; i < room.players.Count; i++)
             {
-                if(roomList.players[i].clientId == clientId)
+                if(room.players[i].clientId == clientId)
                 {
-                    if (roomList.players[i].state != 3)
+                    if (room.players[i].state != 3)
                     {
-                        roomList.players[i].state = 3;
+                        room.players[i].state = 3;
                         loaded = true;
                     }
                 }
             }
             //获取场景加载完毕人数
             int state3Count = 0;
-            for (int i = 0; i < roomList.players.Count; i++)
+            for (int i = 0; i < room.players.Count; i++)
             {
-                if(roomList.players[i].state == 3)
+                if(room.players[i].state == 3)
                 {
                     state3Count++;
                 }
             }
             //判断人数，如果都加载完毕，就生成角色
-            if (loaded && state3Count == roomList.players.Count)
+            if (loaded && state3Count == room.players.Count)
             {
                 // Only the report that completes the count gets here, so a repeated report spawns
                 // nothing again.
@@ -161,8 +161,8 @@ public class GameFacade : MonoBehaviour
                 //生成游戏物体
                 if(NetworkManager.Singleton.IsServer)
                 {
-                    // A copy: the first spawn opens the Competition panel, which sorts roomList.players.
-                    List<PlayerInfo> players = new List<PlayerInfo>(roomList.players);
+                    // A copy: the first spawn opens the Competition panel, which sorts room.players.
+                    List<PlayerInfo> players = new List<PlayerInfo>(room.players);
                     for (int i = 0; i < players.Count; i++)
                     {
                         //根据角色选择生成不同角色
@@ -197,12 +197,12 @@ public class GameFacade : MonoBehaviour
     /// <summary>
     /// 加载场景
     /// </summary>
-    /// <param name="arg0"></param>
-    /// <param name="arg1"></param>
-    private void OnSceneLoaded(Scene arg0, LoadSceneMode arg1)
+    /// <param name="scene"></param>
+    /// <param name="mode"></param>
+    private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
     {
         // 根据不同的场景执行不同的操作
-        switch (arg0.name)
+        switch (scene.name)
         {
             // The local client id is sent to the server as an int along with SceneType.MAIN.
             case "Main":

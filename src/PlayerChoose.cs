@@ -367,7 +367,7 @@ public class PlayerChoose : NetworkBehaviour
                     if (hitColliders[i].gameObject.CompareTag("Player"))
                     {
                         var hitClientId = (int)hitColliders[i].gameObject.GetComponent<NetworkObject>().OwnerClientId;
-                        bool flag = false;
+                        bool isEnemy = false;
                         foreach (var player in gameFacade.Room.players)
                         {
                             if (player.clientId.Equals(hitClientId))
@@ -375,15 +375,15 @@ public class PlayerChoose : NetworkBehaviour
                                 //1：玩家2和玩家1且玩家为myplayer其他玩家不为myplayer，反之亦然
                                 if (gameFacade.PlayerInfo.playerId < 2)
                                 {
-                                    flag = player.playerId >= 2;
+                                    isEnemy = player.playerId >= 2;
                                 }
                                 else
                                 {
-                                    flag = player.playerId < 2;
+                                    isEnemy = player.playerId < 2;
                                 }
                             }
                         }
-                        if (flag)
+                        if (isEnemy)
                         {
                             Debug.Log(string.Format("Hit player {0} with clientId {1}", hitColliders[i].name, hitClientId));
                             // Damage goes through a server RPC, so the server applies it for every

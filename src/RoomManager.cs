@@ -51,7 +51,7 @@ public class RoomManager : NetworkBehaviour
             PlayerJoin_ServerRpc(playerInfoJson);
         }
     }
-    public void NetworkManager_OnClientStopped(bool obj)
+    public void NetworkManager_OnClientStopped(bool wasHost)
     {
         facade.PlayerInfo.state = 0;
         PlayerLeave_ServerRpc(JsonUtility.ToJson(facade.PlayerInfo));

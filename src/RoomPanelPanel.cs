@@ -82,7 +82,7 @@ public class RoomPanelPanel : BasePanel
 
         // 将接收到的房间数据转换为房间对象
         PlayerRoom room = JsonUtility.FromJson<PlayerRoom>(receivedData);
-        bool flag = false;
+        bool isKnown = false;
         for (int i = 0; i < serverList.Count; i++)
         {
             if (serverList[i].roomId == room.roomId)
@@ -93,10 +93,10 @@ public class RoomPanelPanel : BasePanel
                     ScrowContent.GetChild(i).GetChild(0).GetComponent<Text>().text = room.roomName;
                 }
                 serverList[i] = room;
-                flag = true;
+                isKnown = true;
             }
         }
-        if (!flag)
+        if (!isKnown)
         {
             serverList.Add(room);
             // 更新界面侧的 GridView UI
@@ -290,7 +290,7 @@ public class RoomPanelPanel : BasePanel
             }
         }
     }
-    void NetworkManager_OnClientConnectedCallback(ulong obj)
+    void NetworkManager_OnClientConnectedCallback(ulong clientId)
     {
         if (IsClient)
         {

@@ -139,8 +139,8 @@ public class ScopeEffect : NetworkBehaviour
             else if (colliders[0].gameObject.layer.Equals(LayerMask.NameToLayer("Ground")))
             {
                 // Top of the ground collider's bounds.
-                float heihgt = colliders[0].bounds.max.y;
-                transform.position = new Vector3(transform.position.x, Mathf.Round(heihgt * 100f) / 100f + 0.01f, transform.position.z);
+                float height = colliders[0].bounds.max.y;
+                transform.position = new Vector3(transform.position.x, Mathf.Round(height * 100f) / 100f + 0.01f, transform.position.z);
                 if (gameObject.tag.Equals("RoadScope"))  //如果为MoveScope则加入字典
                 {
                     playerChoose.UpdateDict(gameObject, scopeType);
