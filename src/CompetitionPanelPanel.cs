@@ -159,19 +159,19 @@ public class CompetitionPanelPanel : BasePanel
                                 {
                                     switch (facade.Room.players[i].playerId)
                                     {
-                                        case 0:
+                                        case (int)PlayerId.ATK1:
                                             // The body is moved to its team's spawn point before
                                             // being hidden, so it is already in place when Born
                                             // shows it again.
                                             networkObject.transform.position = new Vector3(1, 0.51f, -6);
                                             break;
-                                        case 1:
+                                        case (int)PlayerId.TANK1:
                                             networkObject.transform.position = new Vector3(0, 0.51f, -6);
                                             break;
-                                        case 2:
+                                        case (int)PlayerId.ATK2:
                                             networkObject.transform.position = new Vector3(6, 0.51f, -1);
                                             break;
-                                        case 3:
+                                        case (int)PlayerId.TANK2:
                                             networkObject.transform.position = new Vector3(6, 0.51f, 0);
                                             break;
                                     }
@@ -233,16 +233,16 @@ public class CompetitionPanelPanel : BasePanel
                                     Transform tf = null;
                                     switch (facade.Room.players[i].playerId)
                                     {
-                                        case 0:
+                                        case (int)PlayerId.ATK1:
                                             tf = p1;
                                             break;
-                                        case 1:
+                                        case (int)PlayerId.TANK1:
                                             tf = p2;
                                             break;
-                                        case 2:
+                                        case (int)PlayerId.ATK2:
                                             tf = p3;
                                             break;
-                                        case 3:
+                                        case (int)PlayerId.TANK2:
                                             tf = p4;
                                             break;
                                     }
@@ -351,16 +351,16 @@ public class CompetitionPanelPanel : BasePanel
                 Transform tf = null;
                 switch (facade.Room.players[i].playerId)
                 {
-                    case 0:
+                    case (int)PlayerId.ATK1:
                         tf = p1;
                         break;
-                    case 1:
+                    case (int)PlayerId.TANK1:
                         tf = p2;
                         break;
-                    case 2:
+                    case (int)PlayerId.ATK2:
                         tf = p3;
                         break;
-                    case 3:
+                    case (int)PlayerId.TANK2:
                         tf = p4;
                         break;
                 }
@@ -417,16 +417,16 @@ public class CompetitionPanelPanel : BasePanel
             Transform tf = null;
             switch (facade.Room.players[i].playerId)
             {
-                case 0:
+                case (int)PlayerId.ATK1:
                     tf = p1;
                     break;
-                case 1:
+                case (int)PlayerId.TANK1:
                     tf = p2;
                     break;
-                case 2:
+                case (int)PlayerId.ATK2:
                     tf = p3;
                     break;
-                case 3:
+                case (int)PlayerId.TANK2:
                     tf = p4;
                     break;
             }

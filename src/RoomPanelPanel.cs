@@ -344,7 +344,7 @@ public class RoomPanelPanel : BasePanel
         // 状态返回客户端
         playerReady_ClientRpc(playerId, state);
         // 如果是4人
-        if (facade.Room.players.Count == 4)
+        if (facade.Room.players.Count == facade.Room.roomSize)
         {
             foreach (var player in facade.Room.players)
             {
@@ -399,10 +399,10 @@ public class RoomPanelPanel : BasePanel
         {
             switch (facade.Room.players[i].playerId)
             {
-                case 0: facade.Room.players[i].Character = "小飞机"; break;
-                case 1: facade.Room.players[i].Character = "ikun"; break;
-                case 2: facade.Room.players[i].Character = "小飞机"; break;
-                case 3: facade.Room.players[i].Character = "ikun"; break;
+                case (int)PlayerId.ATK1: facade.Room.players[i].Character = "小飞机"; break;
+                case (int)PlayerId.TANK1: facade.Room.players[i].Character = "ikun"; break;
+                case (int)PlayerId.ATK2: facade.Room.players[i].Character = "小飞机"; break;
+                case (int)PlayerId.TANK2: facade.Room.players[i].Character = "ikun"; break;
             }
             if (facade.Room.players[i].playerId == facade.playerInfo.playerId)
             {
@@ -426,10 +426,10 @@ public class RoomPanelPanel : BasePanel
         {
             switch (facade.Room.players[i].playerId)
             {
-                case 0: facade.Room.players[i].Character = "小飞机"; break;
-                case 1: facade.Room.players[i].Character = "ikun"; break;
-                case 2: facade.Room.players[i].Character = "小飞机"; break;
-                case 3: facade.Room.players[i].Character = "ikun"; break;
+                case (int)PlayerId.ATK1: facade.Room.players[i].Character = "小飞机"; break;
+                case (int)PlayerId.TANK1: facade.Room.players[i].Character = "ikun"; break;
+                case (int)PlayerId.ATK2: facade.Room.players[i].Character = "小飞机"; break;
+                case (int)PlayerId.TANK2: facade.Room.players[i].Character = "ikun"; break;
             }
             if (facade.Room.players[i].playerId == facade.playerInfo.playerId)
             {
