@@ -180,10 +180,10 @@ public class GameFacade : MonoBehaviour
                         switch (players[i].playerId)
                         {
                             // Each role has a fixed start tile at height 0.51.
-                            case (int)PlayerId.ATK1: characterObj.transform.position = new Vector3(1f, 0.51f, -6f);item = "小飞机"; break;
-                            case (int)PlayerId.TANK1: characterObj.transform.position = new Vector3(0f, 0.51f, -6f); item = "ikun"; break;
-                            case (int)PlayerId.ATK2: characterObj.transform.position = new Vector3(6f, 0.51f, -1f); item = "小飞机"; break;
-                            case (int)PlayerId.TANK2: characterObj.transform.position = new Vector3(6f, 0.51f, 0f); item = "ikun"; break;
+                            case (int)PlayerId.ATK1: characterObj.transform.position = new Vector3(1f, 0.51f, -6f); break;
+                            case (int)PlayerId.TANK1: characterObj.transform.position = new Vector3(0f, 0.51f, -6f); break;
+                            case (int)PlayerId.ATK2: characterObj.transform.position = new Vector3(6f, 0.51f, -1f); break;
+                            case (int)PlayerId.TANK2: characterObj.transform.position = new Vector3(6f, 0.51f, 0f); break;
                         }
                         // Ownership goes to the player's own client. The second argument ties the
                         // object's lifetime to its scene.
